@@ -43,7 +43,7 @@ namespace UsbConfig
                 // characters fails, as does one with an inner space or dash.
                 if (!Regex.IsMatch(txtID.Text.Trim(), @"^[0-9A-Za-z]{15}$"))
                 {
-                    _ = MessageBox.Show(string.Format("ID is error"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    _ = MessageBox.Show(string.Format("ID is error"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                     return null;
                 }
                 // APN, user name and password are checked only while the mobile network layout is
@@ -53,17 +53,17 @@ namespace UsbConfig
                 {
                     if (txtAPN.Text.Trim().Length >= 28)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_061 + " {0}", 28), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_061 + " {0}", 28), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtAPNName.Text.Trim().Length >= 28)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_062 + " {0}", 28), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_062 + " {0}", 28), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtAPNPassword.Text.Trim().Length >= 28)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_063 + " {0}", 28), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_063 + " {0}", 28), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -73,12 +73,12 @@ namespace UsbConfig
                 {
                     if (txtWiFiName.Text.Trim().Length < 0 || txtWiFiName.Text.Trim().Length > 63 || txtWiFiName.Text.Trim().Contains("#"))
                     {
-                        _ = MessageBox.Show(Resources.l_064, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_064, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (txtWiFiPassword.Text.Trim().Length < 0 || txtWiFiPassword.Text.Trim().Length > 63 || txtWiFiPassword.Text.Trim().Contains("#"))
                     {
-                        _ = MessageBox.Show(Resources.l_065, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_065, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                 }
@@ -94,19 +94,19 @@ namespace UsbConfig
                     // 验证IP地址
                     if (string.IsNullOrWhiteSpace(ip) || !System.Text.RegularExpressions.Regex.IsMatch(ip, @"^(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$", System.Text.RegularExpressions.RegexOptions.Compiled))
                     {
-                        MessageBox.Show(Resources.l_141, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        MessageBox.Show(Properties.Resources.l_141, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     // 验证子网掩码
                     if (string.IsNullOrWhiteSpace(subnetMask) || !System.Text.RegularExpressions.Regex.IsMatch(subnetMask, @"^(?:(?:255\.){3}255|(?:255\.){2}255\.0|(?:255\.){1}255\.0\.0|255\.0\.0\.0|255\.128\.0\.0|255\.192\.0\.0|255\.224\.0\.0|255\.240\.0\.0|255\.248\.0\.0|255\.252\.0\.0|255\.254\.0\.0|255\.255\.128\.0|255\.255\.192\.0|255\.255\.224\.0|255\.255\.240\.0|255\.255\.248\.0|255\.255\.252\.0|255\.255\.254\.0|255\.255\.255\.128|255\.255\.255\.192|255\.255\.255\.224|255\.255\.255\.240|255\.255\.255\.248|255\.255\.255\.252|255\.255\.255\.254|255\.255\.255\.255)$", System.Text.RegularExpressions.RegexOptions.Compiled))
                     {
-                        MessageBox.Show(Resources.l_142, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        MessageBox.Show(Properties.Resources.l_142, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     // 验证网关IP
                     if (string.IsNullOrWhiteSpace(gatewayIP) || !System.Text.RegularExpressions.Regex.IsMatch(gatewayIP, @"^(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$", System.Text.RegularExpressions.RegexOptions.Compiled))
                     {
-                        MessageBox.Show(Resources.l_143, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        MessageBox.Show(Properties.Resources.l_143, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     // The static DNS pattern uses the same 0 to 255 octet rule as the address.
@@ -115,7 +115,7 @@ namespace UsbConfig
                     {
                         if (!Regex.IsMatch(txtStaticDNS1.Text.Trim(), @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$"))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_075), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_075), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
@@ -123,7 +123,7 @@ namespace UsbConfig
                     {
                         if (!Regex.IsMatch(txtStaticDNS2.Text.Trim(), @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$"))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_076), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_076), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
@@ -157,17 +157,17 @@ namespace UsbConfig
                 {
                     if (!(txtHT.Text.Trim().ToDouble() >= t1 && txtHT.Text.Trim().ToDouble() <= t2))
                     {
-                        _ = MessageBox.Show(Resources.l_066 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_066 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (!(txtLT.Text.Trim().ToDouble() >= t1 && txtLT.Text.Trim().ToDouble() <= t2))
                     {
-                        _ = MessageBox.Show(Resources.l_067 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_067 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (txtHT.Text.Trim().ToDouble() <= txtLT.Text.Trim().ToDouble())
                     {
-                        _ = MessageBox.Show(Resources.l_068, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_068, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     // Humidity limits, when shown, must each lie within 0 to 100 with high
@@ -176,19 +176,19 @@ namespace UsbConfig
                     {
                         if (!(txtHH.Text.Trim().ToDouble() >= 0 && txtHH.Text.Trim().ToDouble() <= 100))
                         {
-                            _ = MessageBox.Show(Resources.l_069 + " [0-100]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_069 + " [0-100]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                         if (!(txtLH.Text.Trim().ToDouble() >= 0 && txtLH.Text.Trim().ToDouble() <= 100))
                         {
 
-                            _ = MessageBox.Show(Resources.l_070 + " [0-100]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_070 + " [0-100]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                         if (txtHH.Text.Trim().ToDouble() <= txtLH.Text.Trim().ToDouble())
                         {
 
-                            _ = MessageBox.Show(Resources.l_071, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_071, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                     }
@@ -198,7 +198,7 @@ namespace UsbConfig
                     if (Convert.ToInt32(txtTempRhInterval.Text.Trim()) < 1 || Convert.ToInt32(txtTempRhInterval.Text.Trim()) > 60)
                     {
 
-                        _ = MessageBox.Show(Resources.l_072 + " [1-60]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_072 + " [1-60]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                 }
@@ -208,36 +208,36 @@ namespace UsbConfig
                 {
                     if (!(txtHT1.Text.Trim().ToDouble() >= t1 && txtHT1.Text.Trim().ToDouble() <= t2))
                     {
-                        _ = MessageBox.Show(Resources.l_066 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_066 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (!(txtLT1.Text.Trim().ToDouble() >= t1 && txtLT1.Text.Trim().ToDouble() <= t2))
                     {
-                        _ = MessageBox.Show(Resources.l_067 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_067 + " [" + t1.ToString() + "-" + t2.ToString() + "]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (txtHT1.Text.Trim().ToDouble() <= txtLT1.Text.Trim().ToDouble())
                     {
-                        _ = MessageBox.Show(Resources.l_068, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_068, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                     if (layoutRH1.Visibility == Visibility.Visible)
                     {
                         if (!(txtHH1.Text.Trim().ToDouble() >= 0 && txtHH1.Text.Trim().ToDouble() <= 100))
                         {
-                            _ = MessageBox.Show(Resources.l_069 + " [0-100]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_069 + " [0-100]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                         if (!(txtLH1.Text.Trim().ToDouble() >= 0 && txtLH1.Text.Trim().ToDouble() <= 100))
                         {
 
-                            _ = MessageBox.Show(Resources.l_070 + " [0-100]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_070 + " [0-100]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                         if (txtHH1.Text.Trim().ToDouble() <= txtLH1.Text.Trim().ToDouble())
                         {
 
-                            _ = MessageBox.Show(Resources.l_071, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                            _ = MessageBox.Show(Properties.Resources.l_071, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                             return null;
                         }
                     }
@@ -245,7 +245,7 @@ namespace UsbConfig
                     if (Convert.ToInt32(txtTempRhInterval1.Text.Trim()) < 1 || Convert.ToInt32(txtTempRhInterval1.Text.Trim()) > 60)
                     {
 
-                        _ = MessageBox.Show(Resources.l_072 + " [1-60]", Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
+                        _ = MessageBox.Show(Properties.Resources.l_072 + " [1-60]", Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, MessageBoxOptions.ServiceNotification);
                         return null;
                     }
                 }
@@ -267,12 +267,12 @@ namespace UsbConfig
                 {
                     if (string.IsNullOrWhiteSpace(txtIP.Text.Trim()))
                     {
-                        _ = MessageBox.Show(Resources.l_145, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(Properties.Resources.l_145, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtIP.Text.Trim().Length >= networkServerLength)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_073 + " {0}", networkServerLength), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_073 + " {0}", networkServerLength), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     // The port text must be at most six digits and then fall within 1 to 65535.
@@ -281,7 +281,7 @@ namespace UsbConfig
                     if (!(Regex.IsMatch(txtPort.Text.Trim(), @"^\d{0,6}$")
                         && Convert.ToInt32(txtPort.Text.Trim()) >= 1 && Convert.ToInt32(txtPort.Text.Trim()) <= 65535))
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_074 + "[1-" + 65535.ToString() + "]"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -291,18 +291,18 @@ namespace UsbConfig
                 {
                     if (string.IsNullOrWhiteSpace(txtHttpURL.Text.Trim()))
                     {
-                        _ = MessageBox.Show(Resources.l_146, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(Properties.Resources.l_146, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtHttpURL.Text.Trim().Length >= networkServerLength)
                     {
-                        _ = MessageBox.Show(string.Format("Http url length needs to be less than {0}", networkServerLength), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format("Http url length needs to be less than {0}", networkServerLength), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (!(Regex.IsMatch(txtHttpPort.Text.Trim(), @"^\d{0,6}$")
                         && Convert.ToInt32(txtHttpPort.Text.Trim()) >= 1 && Convert.ToInt32(txtHttpPort.Text.Trim()) <= 65535))
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_074 + "[1-" + 65535.ToString() + "]"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -312,18 +312,18 @@ namespace UsbConfig
                 {
                     if (string.IsNullOrWhiteSpace(txtMqttIP.Text.Trim()))
                     {
-                        _ = MessageBox.Show(Resources.l_145, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(Properties.Resources.l_145, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtMqttIP.Text.Trim().Length >= networkServerLength)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_073 + " {0}", networkServerLength), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_073 + " {0}", networkServerLength), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (!(Regex.IsMatch(txtMqttPort.Text.Trim(), @"^\d{0,6}$")
                         && Convert.ToInt32(txtMqttPort.Text.Trim()) >= 1 && Convert.ToInt32(txtMqttPort.Text.Trim()) <= 65535))
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_074 + "[1-" + 65535.ToString() + "]"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -335,7 +335,7 @@ namespace UsbConfig
                     {
                         if (!Regex.IsMatch(txtDNS1.Text.Trim(), @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$"))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_075), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_075), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
@@ -343,19 +343,19 @@ namespace UsbConfig
                     {
                         if (!Regex.IsMatch(txtDNS2.Text.Trim(), @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$"))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_076), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_076), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
 
                     if (txtDNS1.Text.Trim() == "0.0.0.0")
                     {
-                        _ = MessageBox.Show(Resources.l_075, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(Properties.Resources.l_075, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     if (txtDNS2.Text.Trim() == "0.0.0.0")
                     {
-                        _ = MessageBox.Show(Resources.l_076, Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(Properties.Resources.l_076, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -380,7 +380,7 @@ namespace UsbConfig
                         var tempCalibration = txtTempCalibration.Text.Trim().Replace("+", "").ToDouble();
                         if (!(tempCalibration >= t3 && tempCalibration <= t4))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_077), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_077), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                         if (layoutRHCalibration.Visibility == Visibility.Visible)
@@ -389,7 +389,7 @@ namespace UsbConfig
                             // example, -10 passes and 10.5 fails.
                             if (Math.Abs(txtRHCalibration.Text.Trim().Replace("+", "").ToDouble()) > 10)
                             {
-                                _ = MessageBox.Show(string.Format(Resources.l_077), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                                _ = MessageBox.Show(string.Format(Properties.Resources.l_077), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return null;
                             }
                         }
@@ -399,7 +399,7 @@ namespace UsbConfig
                     {
                         // Any exception while reading or checking the calibration values ends here
                         // with its own warning, not in the silent outer catch.
-                        _ = MessageBox.Show(string.Format(Resources.l_078), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_078), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -412,14 +412,14 @@ namespace UsbConfig
                         var tempCalibration = txtTempCalibration1.Text.Trim().Replace("+", "").ToDouble();
                         if (!(tempCalibration >= t3 && tempCalibration <= t4))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_077), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_077), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                         if (layoutRHCalibration1.Visibility == Visibility.Visible)
                         {
                             if (Math.Abs(txtRHCalibration1.Text.Trim().Replace("+", "").ToDouble()) > 10)
                             {
-                                _ = MessageBox.Show(string.Format(Resources.l_077), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                                _ = MessageBox.Show(string.Format(Properties.Resources.l_077), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return null;
                             }
                         }
@@ -427,7 +427,7 @@ namespace UsbConfig
                     }
                     catch (Exception)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_078), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_078), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -449,7 +449,7 @@ namespace UsbConfig
                     {
                         if (reportInterval < 5 || reportInterval > 1440)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_099, "5-1440"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_099, "5-1440"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
@@ -457,7 +457,7 @@ namespace UsbConfig
                     {
                         if (reportInterval < 1 || reportInterval > 60)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_099, "1-60"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_099, "1-60"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
@@ -481,7 +481,7 @@ namespace UsbConfig
                         reportInterval = Convert.ToInt32(cbbReportingInterval.SelectedValue.ToString().Trim()) / Convert.ToInt32(txtRecordingInterval.Text.ToString().Trim());
                     if (reportInterval < 1 || reportInterval > 1440)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_108, "1-1440"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_108, "1-1440"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -491,7 +491,7 @@ namespace UsbConfig
                     int mpc = Convert.ToInt32(txtMultiplePackagesCount.Text.Trim());
                     if (mpc < 1 || mpc > 1440)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_108, "1-1440"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_108, "1-1440"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -519,12 +519,12 @@ namespace UsbConfig
                         // negative value and is rejected here.
                         if (inflight < 0 || outflight < 0)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_081), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_081), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                         if (inDateTime > outDateTime)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_082), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_082), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
 
@@ -532,14 +532,14 @@ namespace UsbConfig
                         // start more than that far ahead fails even if the span itself is short.
                         if (inflight > 65535 || outflight > 65535)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_083), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_083), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
                     catch (Exception)
                     {
 
-                        _ = MessageBox.Show(string.Format(Resources.l_084), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_084), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -552,19 +552,19 @@ namespace UsbConfig
                         int lowLight = Convert.ToInt32(txtlowLight.Text.Trim()), highLight = Convert.ToInt32(txtHighLight.Text.Trim());
                         if (lowLight < 0 || lowLight > 64000 || highLight < 0 || highLight > 64000)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_121, "0-64000"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_121, "0-64000"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                         if (lowLight > highLight)
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_123), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_123), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
 
                     }
                     catch (Exception)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_121, "0-64000"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_121, "0-64000"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -577,13 +577,13 @@ namespace UsbConfig
                         double vibration = Convert.ToDouble(txtHighVibration.Text.Trim());
                         if (!(vibration >= 0 && vibration <= 16))
                         {
-                            _ = MessageBox.Show(string.Format(Resources.l_122, "0-16"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                            _ = MessageBox.Show(string.Format(Properties.Resources.l_122, "0-16"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return null;
                         }
                     }
                     catch (Exception)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_122, "0-16"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_122, "0-16"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }
@@ -598,14 +598,14 @@ namespace UsbConfig
                             int gpstime = Convert.ToInt32(txtGPSOpenTime.Text.Trim());
                             if (gpstime < 60 || gpstime > 300)
                             {
-                                _ = MessageBox.Show(string.Format(Resources.l_120, "60-300"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                                _ = MessageBox.Show(string.Format(Properties.Resources.l_120, "60-300"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return null;
                             }
                         }
                     }
                     catch (Exception)
                     {
-                        _ = MessageBox.Show(string.Format(Resources.l_120, "60-300"), Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        _ = MessageBox.Show(string.Format(Properties.Resources.l_120, "60-300"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                 }

@@ -17,7 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using UsbConfig.Model;
-using UsbConfig.Utility;
 
 namespace UsbConfig
 {

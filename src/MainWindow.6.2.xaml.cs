@@ -11,7 +11,7 @@ using UsbConfig.Model;
 
 namespace UsbConfig
 {
-	public partial class MainWindow : Window, IComponentConnector
+	public partial class MainWindow : Window
 	{
 		/// <summary>
 		/// Writes the whole configuration to a TT19-family logger as a fixed sequence of text

@@ -20,7 +20,6 @@ using System.Windows.Documents;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using TZONE.USBLibrary;
-using TZONE.USBLibrary.DataTransferEntity;
 using UsbConfig.Model;
 
 namespace UsbConfig
@@ -952,7 +951,7 @@ namespace UsbConfig
             {
                 // A null device or one of type Error re-enables the buttons, shows a warning and
                 // skips the config read entirely.
-                if (device == null || device.DType == DeviceType.Error)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;

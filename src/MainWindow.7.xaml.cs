@@ -62,7 +62,7 @@ namespace UsbConfig
             bool isOK = GetDeviceInfo((device) =>
             {
                 // A missing device or an unrecognised type aborts the save with a warning.
-                if (device == null || device.DType == DeviceType.UnKnow)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;

@@ -1,15 +1,10 @@
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
-using TZONE.Device.Cms;
-using TZHelper;
 using System.Net.Sockets;
-using UsbConfig.GenericHidCrc;
 using Microsoft.Win32;
 using System.Windows.Threading;
-using TZONE.Device.Helpers;
 using System.Text.RegularExpressions;
-using TZONE.Device;
 using UsbConfig.WpfControls;
 using System.Net.NetworkInformation;
 using System.Security.Principal;
@@ -276,6 +271,41 @@ namespace UsbConfig {
             root.Children.Add(_loading);
             Content = root;
         }
+
+        // The controls that InitializeComponent creates.
+        private bool _contentLoaded;
+        internal ToolBar tbarMenu;
+        internal Image imgRead, imgSave, imgInitialize, imgDFU, imgInfo, imgExit, imgCopyID;
+        internal Button btnRead, btnSave, btnInitialize, btnDFU, btnInfo, btnExit, btnSendCMD,
+            btnReadCMD, btnClearDataFlash, btnPDF, btnConfigTemp, btnCopyCCID, btnCopyIMEI;
+        internal TextBox txtID, txtDeviceDateTime, txtAPN, txtAPNName, txtAPNPassword, txtDNS1,
+            txtDNS2, txtWiFiName, txtWiFiPassword, txtStaticIP, txtStaticMask, txtStaticGatewayIP,
+            txtStaticDNS1, txtStaticDNS2, txtRecordingInterval, txtMultiplePackagesCount, txtHttpURL,
+            txtHttpPort, txtMqttIP, txtMqttPort, txtMqttPublishTopic, txtMqttSubscribeTopic,
+            txtMqttUserName, txtMqttPassword, txtGPSOpenTime, txtHT, txtLT, txtHH, txtLH,
+            txtTempRhInterval, txtHT1, txtLT1, txtHH1, txtLH1, txtTempRhInterval1, txtHighLight,
+            txtlowLight, txtHighVibration, txtHighCO2, txtlowCO2, txtTempCalibration, txtRHCalibration,
+            txtTempCalibration1, txtRHCalibration1, txtCMD;
+        internal CheckBox ccbAutoAdd, ccbDNS, ccbFlight, ccbGPSOpenTime, ccbBuzzeringTime;
+        internal ComboBox cbbAPNType, cbbAuthType, cbbDHCPIPType, cbbWorkingMode,
+            cbbRecordingInterval, cbbReportingInterval, cbbInflight_y, cbbInflight_mm, cbbInflight_d,
+            cbbInflight_h, cbbInflight_m, cbbOutflight_y, cbbOutflight_mm, cbbOutflight_d,
+            cbbOutflight_h, cbbOutflight_m, cbbProtocolType, txtIP, txtPort;
+        internal Grid layoutAPN, layoutWiFi, layoutDHCPIP, layoutStaticIP, layoutWorkingMode,
+            layoutReportingInterval, layoutMultiplePackagesCount, layoutFlight, layoutInflight,
+            layoutOutflight, layoutShutdown, layoutProtocolType, layoutRH, layoutTempRhInterval,
+            layoutBuzzeringTime, layoutRH1, layoutTempRhInterval1, layoutRHCalibration,
+            layoutRHCalibration1;
+        internal Label labRecordingInterval, labReportingInterval, labMultiplePackagesCount,
+            labGPSOpen, labGPSOpenTime, labHT, labLT, labHT1, labLT1, labTempCalibration,
+            labTempCalibration1, labCCIDTitle, labCCID, labIMEITitle, labIMEI;
+        internal RadioButton rbtnButtonShutdown1, rbtnButtonShutdown2, rbtnTemperatureUnit0,
+            rbtnTemperatureUnit1;
+        internal StackPanel gDeviceConfig, layoutCCID, layoutIMEI;
+        internal GroupBox gbTemperatureUnit, gbProtocolType, gTcp, gHttp, gMqtt, gbGps, gbTempRh,
+            gbTempRh1, gbLight, gbVibration, gbCO2, gbTempCalibration, gbTempCalibration1;
+        internal TextBlock labHardware;
+        internal LoadingControl _loading;
 
         private static T AddChildren<T>(T panel, params UIElement[] children) where T : Panel {
             foreach (UIElement child in children) {

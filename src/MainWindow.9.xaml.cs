@@ -12,10 +12,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using TZONE.USBLibrary;
-using UsbConfig.Conversion;
 using UsbConfig.Model;
 using UsbConfig.Properties;
-using UsbConfig.StaticModel;
 using UsbConfig.WpfControls;
 
 namespace UsbConfig
@@ -25,62 +23,6 @@ namespace UsbConfig
     /// </summary>
     public partial class MainWindow : System.Windows.Window
     {
-
-        public Device _Device;
-        public DeviceConfig _DeviceConfig;
-        public System.Timers.Timer _Timer;
-        public bool IsReading;
-        public bool IsSaving;
-        public bool IsReadCompleted;
-        public bool IsFactory;
-        public bool IsWorker;
-
-        public string Password = "000000";
-        public string TimeFormat = "yyyy/MM/dd HH:mm:ss";
-        private ConcurrentDictionary<string, string[]> simKeyValuePairs = new ConcurrentDictionary<string, string[]>();
-        public XmlSerializer ConfigTempXmlConvert = new XmlSerializer(typeof(DeviceConfig));
-
-        public MainWindow()
-        {
-            InitializeComponent();
-            IsReading = false;
-            IsSaving = false;
-
-            // A one-second tick keeps the clock in the title current to the second.
-            _Timer = new System.Timers.Timer(1000);
-            _Timer.Elapsed += (sender, e) => {
-                this.Dispatcher.Invoke(() =>
-                {
-                    // The timer fires on a thread-pool thread, so the title has to be set through
-                    // the Dispatcher. Factory mode adds the bracketed l_098 marker to the title.
-                    if (IsFactory)
-                        Title = Properties.Resources.l_001 + "[" + Properties.Resources.l_098 + "]" + " v" + GetVersion() + "  " + System.DateTime.Now.ToString(TimeFormat);
-                    else
-                        Title = Properties.Resources.l_001 + " v" + GetVersion() + "  " + System.DateTime.Now.ToString(TimeFormat);
-                });
-            };
-            _Timer.Start();
-
-            // IsFactory is still at its default false at this point in the constructor, so this
-            // tint only applies if the field has already been set before this line runs.
-            if (IsFactory)
-            {
-                SolidColorBrush colorBrush = new SolidColorBrush(Color.FromArgb(255, 199, 237, 204));
-                this.Background = colorBrush;
-                this.tbarMenu.Background = colorBrush;
-                this.btnRead.Background = colorBrush;
-                this.btnSave.Background = colorBrush;
-                this.btnInitialize.Background = colorBrush;
-                this.btnDFU.Background = colorBrush;
-                this.btnInfo.Background = colorBrush;
-                this.btnExit.Background = colorBrush;
-            }
-            // The window starts with the TT19EX layout until a device is read. InitConfigFile runs
-            // after this layout is applied.
-            SetControls(DeviceType.TT19EX);
-            InitConfigFile();
-        }
-
         /// <summary>
         /// Rebuilds every device-dependent control for one model. The method first resets every
         /// field and hides or collapses every optional section, then each model branch turns back
@@ -102,9 +44,9 @@ namespace UsbConfig
                 // Saving stays disabled after every layout change. Nothing in this method enables
                 // it again.
                 this.btnSave.IsEnabled = false;
-                // NONE returns right after disabling Save and leaves every other control as the
+                // Unknown returns right after disabling Save and leaves every other control as the
                 // previous layout had it.
-                if (deviceType == DeviceType.NONE)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }

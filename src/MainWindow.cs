@@ -593,7 +593,7 @@ namespace UsbConfig
                     // even when the fields above were filled.
                     flag = false;
                     readBytes = new byte[25];
-                    if(device.DType != DeviceType.None)
+                    if(device.DType != DeviceType.Unknown)
                         flag = TM_ReadDeviceData((byte)0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000002")), ref readBytes);
                     if (flag)
                     {
@@ -646,7 +646,7 @@ namespace UsbConfig
 
             // None is rejected before the model checks, so none of the handlers is called with an
             // unknown device.
-            if (_Device.DType == DeviceType.None)
+            if (_Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -709,7 +709,7 @@ namespace UsbConfig
             if (_Device == null)
                 return false;
 
-            if (_Device.DType == DeviceType.None)
+            if (_Device.DType == DeviceType.Unknown)
             {
                 return false;
             }

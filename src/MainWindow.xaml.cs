@@ -21,7 +21,6 @@ namespace UsbConfig
     using System.Windows.Controls;
     using System.Xml.Serialization;
     using UsbConfig.Model;
-    using UsbConfig.Tools;
     using UsbConfig.WpfControls;
 
     #endregion

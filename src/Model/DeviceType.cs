@@ -23,5 +23,9 @@ namespace UsbConfig.Model
         WF503L = 16,
         WF503B = 17,
         WF503C = 18,
+        TT18D = 19,
+        TT20 = 20,
+        TT20SI = 21,
+        TT20SE = 22,
     }
 }
