@@ -172,7 +172,7 @@ namespace UsbConfig
                     {
                         this.cbbProtocolType.ItemsSource = new string[] { "UDP", "TCP", "HTTP", "MQTT" };
 
-                        this.cbbProtocolType.SelectedIndex = 3;
+                        this.cbbProtocolType.SelectedIndex = 2;
                         this.gHttp.Visibility = Visibility.Visible;
                         this.txtHttpURL.Text = config.HttpUrl;
                         this.txtHttpPort.Text = config.Port.ToString();
@@ -181,7 +181,7 @@ namespace UsbConfig
                     {
                         this.cbbProtocolType.ItemsSource = new string[] { "UDP", "TCP", "HTTP", "MQTT" };
 
-                        this.cbbProtocolType.SelectedIndex = 4;
+                        this.cbbProtocolType.SelectedIndex = 3;
                         this.gMqtt.Visibility = Visibility.Visible;
                         this.txtMqttIP.Text = config.IP;
                         this.txtMqttPort.Text = config.Port.ToString();
