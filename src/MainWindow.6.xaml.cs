@@ -949,7 +949,7 @@ namespace UsbConfig
             // the controls must match the device before ShowConfig fills them.
             var isOK = GetDeviceInfo((device) =>
             {
-                // A null device or one of type Error re-enables the buttons, shows a warning and
+                // A null device or one of type Unknown re-enables the buttons, shows a warning and
                 // skips the config read entirely.
                 if (device == null || device.DType == DeviceType.Unknown)
                 {

@@ -589,7 +589,7 @@ namespace UsbConfig
                     }
 
                     // The ID read is what marks success. It uses a 25-byte buffer and is skipped
-                    // when DType is None. If it is skipped or fails, the callback receives null
+                    // when DType is Unknown. If it is skipped or fails, the callback receives null
                     // even when the fields above were filled.
                     flag = false;
                     readBytes = new byte[25];
@@ -635,7 +635,7 @@ namespace UsbConfig
         #region 获取设备配置
         /// <summary>
         /// Sends the configuration read to the handler for the model found in _Device. It returns
-        /// false without calling back when no device is set, when the type is None, or when the
+        /// false without calling back when no device is set, when the type is Unknown, or when the
         /// type is not handled; otherwise it returns whatever the chosen handler returns.
         /// </summary>
         public bool GetDeviceConfig(Action<DeviceConfig> onGetDeviceConfig)
@@ -644,7 +644,7 @@ namespace UsbConfig
                 return false;
 
 
-            // None is rejected before the model checks, so none of the handlers is called with an
+            // Unknown is rejected before the model checks, so none of the handlers is called with an
             // unknown device.
             if (_Device.DType == DeviceType.Unknown)
             {
@@ -701,7 +701,7 @@ namespace UsbConfig
         #region 设置设备配置
         /// <summary>
         /// Write counterpart of GetDeviceConfig. It uses the same model groups, passes config and
-        /// the callback to that model's handler, and returns false for a null device, type None, or
+        /// the callback to that model's handler, and returns false for a null device, type Unknown, or
         /// any other type.
         /// </summary>
         public bool SetDeviceConfig(DeviceConfig config, Action<bool> onSetDeviceConfig)
