@@ -22,7 +22,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shell;
-using TZONE.USBLibrary;
 
 namespace UsbConfig
 {

@@ -7,7 +7,6 @@
  * first failing step ends the run through StopTest. The shared IsRunning flag stops a second run
  * from starting, and clearing it also ends Read's polling.
  */
-using TZONE.USBLibrary;
 using System;
 using System.Management;
 using System.Runtime.InteropServices;

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Management;
 using System.Runtime.InteropServices;
-using TZONE.USBLibrary;
 using System.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;

@@ -7,7 +7,6 @@
  * polling loops. StopTest ends every run, re-enabling the button and appending a CSV line when an
  * IMEI is known.
  */
-using Model;
 using System;
 using System.ComponentModel;
 using System.IO;
