@@ -2659,7 +2659,7 @@ namespace UsbConfig
           lab_10.Content = "10、按键";
           img_10.Source = new BitmapImage(new Uri("/Resources/Images/Waiting.png", UriKind.Relative)); ;
           img_10.Visibility = Visibility.Visible;
-          lab_11.Content = "11、功耗";
+          lab_11.Content = "11、WiFi";
           img_11.Source = new BitmapImage(new Uri("/Resources/Images/Waiting.png", UriKind.Relative)); ;
           img_11.Visibility = Visibility.Visible;
 
