@@ -94,7 +94,7 @@ namespace UsbConfig
                 }
 
                 btnSave.IsEnabled = false;
-                if (deviceType == DeviceType.None)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -1826,7 +1826,7 @@ namespace UsbConfig
                     // fails, the callback gets null even when the type and hardware were read.
                     buffer = new byte[25];
 
-                    if (device.DType != DeviceType.None)
+                    if (device.DType != DeviceType.Unknown)
                         result = TM_ReadDeviceData((byte)0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000002")), ref buffer);
 
                     if (result)
@@ -1873,7 +1873,7 @@ namespace UsbConfig
         #region 获取设备配置
         public bool GetDeviceConfig(Action<DeviceConfig> onGetDeviceConfig)
         {
-            if (_Device == null || _Device.DType == DeviceType.None)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
                 return false;
 
             if (_Device.DType == DeviceType.TT19 || _Device.DType == DeviceType.TT19SI ||
@@ -2455,7 +2455,7 @@ namespace UsbConfig
 
         public bool SetDeviceConfig(DeviceConfig config, Action<bool> onSetDeviceConfig)
         {
-            if (_Device == null || _Device.DType == DeviceType.None)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
                 return false;
 
             if (_Device.DType == DeviceType.TT19 || _Device.DType == DeviceType.TT19SI ||
@@ -2898,7 +2898,7 @@ namespace UsbConfig
             {
                 // Both buttons are re-enabled before the warning, because returning here never
                 // reaches the config-read callback that would otherwise do it.
-                if (device == null || device.DType == DeviceType.None)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;
@@ -2958,7 +2958,7 @@ namespace UsbConfig
 
             bool isOK = GetDeviceInfo(delegate (Device device)
             {
-                if (device == null || device.DType == DeviceType.None)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;

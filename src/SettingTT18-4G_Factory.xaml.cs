@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Runtime.InteropServices;
-using BELROVEL.USBLibrary;
 using UsbConfig.Model;
 using Message = System.Windows.MessageBox;
 using System.Timers;
@@ -182,7 +181,7 @@ namespace UsbConfig
                 // Unknow leaves the form untouched. Every other type first gets the same defaults
                 // below, then has its type-specific rows switched on at the end, so the method can
                 // be called again after each read to reset the form.
-                if (deviceType == DeviceType.Unknow)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -1099,7 +1098,7 @@ namespace UsbConfig
                     // through to report null. The buffer is 25 bytes, so a reply longer than that
                     // loses its #, GetCmdPackage returns null and device.ID stays unset.
                     bytes = new byte[25];
-                    if (device.DType != DeviceType.Unknow)
+                    if (device.DType != DeviceType.Unknown)
                     {
                         isOK = TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000002")), ref bytes);
                     }
@@ -1161,7 +1160,7 @@ namespace UsbConfig
         {
             // Needs a device identified by GetDeviceInfo; every identified type is then read with
             // GetDeviceConfig_TT18D.
-            if (_Device == null || _Device.DType == DeviceType.Unknow)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -1177,7 +1176,7 @@ namespace UsbConfig
         {
             // Requires an identified device and otherwise returns false without writing anything;
             // the result is that of SetDeviceConfig_TT18D.
-            if (_Device == null || _Device.DType == DeviceType.Unknow)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -3315,7 +3314,7 @@ namespace UsbConfig
             // GetDeviceConfig.
             bool isOK = GetDeviceInfo(new Action<Device>((device) =>
             {
-                if (device == null || device.DType == DeviceType.Unknow)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;
@@ -3395,7 +3394,7 @@ namespace UsbConfig
             #region 写入工厂设备编号
             bool isOK = GetDeviceInfo(new Action<Device>((device) =>
             {
-                if (device == null || device.DType == DeviceType.Unknow)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;

@@ -82,7 +82,7 @@ namespace UsbConfig
             {
                 // Save stays disabled until a successful read fills the form.
                 this.btnSave.IsEnabled = false;
-                if (deviceType == DeviceType.None)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -540,7 +540,7 @@ namespace UsbConfig
         /// </summary>
         public bool GetDeviceConfig(Action<DeviceConfig> onGetDeviceConfig)
         {
-            if (_Device == null || _Device.DType == DeviceType.None)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -558,7 +558,7 @@ namespace UsbConfig
         /// </summary>
         public bool SetDeviceConfig(DeviceConfig config, Action<bool> onSetDeviceConfig)
         {
-            if (_Device == null || _Device.DType == DeviceType.None)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }

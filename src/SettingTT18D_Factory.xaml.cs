@@ -2,13 +2,11 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.ComponentModel;
-using BelrovelServer.Util;
 using UsbConfig.Model;
 using System.Windows.Controls;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using BELROVEL.USBLibrary;
 using System.Threading.Tasks;
 
 namespace UsbConfig
@@ -108,13 +106,13 @@ namespace UsbConfig
         /// <summary>
         /// Resets every field to its default and rebuilds the item lists of the combo boxes. It is
         /// called again after a device is identified, so values typed before Read are wiped.
-        /// DeviceType.None leaves the form untouched.
+        /// DeviceType.Unknown leaves the form untouched.
         /// </summary>
         public void SetControls(DeviceType deviceType)
         {
             try
             {
-                if (deviceType == DeviceType.None)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -748,7 +746,7 @@ namespace UsbConfig
         /// </summary>
         public bool GetDeviceConfig(Action<DeviceConfig> onGetDeviceConfig)
         {
-            if (this._Device == null || this._Device.DType == DeviceType.None)
+            if (this._Device == null || this._Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -767,7 +765,7 @@ namespace UsbConfig
         /// </summary>
         public bool SetDeviceConfig(DeviceConfig config, Action<bool> onSetDeviceConfig)
         {
-            if (this._Device == null || this._Device.DType == DeviceType.None)
+            if (this._Device == null || this._Device.DType == DeviceType.Unknown)
             {
                 return false;
             }

@@ -97,7 +97,7 @@ namespace UsbConfig
             try
             {
                 this.btnSave.IsEnabled = false;
-                if (deviceType == DeviceType.UnKnown)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -352,7 +352,7 @@ namespace UsbConfig
                     bufferin = new byte[25];
                     // The ID is read only for a known type. If that read fails, the callback gets
                     // null even though the first read succeeded.
-                    if (device.DType != DeviceType.UnKnown)
+                    if (device.DType != DeviceType.Unknown)
                     {
                         bIsOK = this.TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000002")), ref bufferin);
                     }
@@ -577,7 +577,7 @@ namespace UsbConfig
 
             bool flag = this.GetDeviceInfo(delegate (Device device)
             {
-                if (device == null || device.DType == DeviceType.UnKnown)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     this.btnRead.IsEnabled = true;
                     this.btnSave.IsEnabled = true;
@@ -636,7 +636,7 @@ namespace UsbConfig
 
             bool flag = this.GetDeviceInfo(delegate (Device device)
             {
-                if (device == null || device.DType == DeviceType.UnKnown)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     this.btnRead.IsEnabled = true;
                     this.btnSave.IsEnabled = true;

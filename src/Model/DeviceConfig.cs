@@ -41,6 +41,7 @@ namespace UsbConfig.Model
         public string MqttPassword { get; set; }
         public int Interval { get; set; }
         public int ProtocolType { get; set; }
+        public int TcpUdp { get; set; }
         public string WiFi { get; set; }
         public string WiFiPassword { get; set; }
         public int DHCPIPType { get; set; }
