@@ -272,8 +272,7 @@ namespace UsbConfig
                 this.txtLV.Text = config.LowVoltage.ToString();
                 try
                 {
-                    // Selected by the unpadded text, unlike the other interval boxes.
-                    this.cbbVoltageInterval.SelectedValue = config.LowVoltageInterval.ToString();
+                    this.cbbVoltageInterval.SelectedValue = config.LowVoltageInterval.ToString().PadLeft(2, '0');
                 }
                 catch (Exception)
                 {
