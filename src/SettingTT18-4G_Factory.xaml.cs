@@ -736,12 +736,13 @@ namespace UsbConfig
                             cbbOutflight_y.Text.Trim() + "/" + cbbOutflight_mm.Text.Trim() + "/" + cbbOutflight_d.Text.Trim() + " "
                             + cbbOutflight_h.Text.Trim() + ":" + cbbOutflight_m.Text.Trim() + ":00");
 
-                        // Both offsets are minutes from the current moment to each picked time: at
-                        // 10:00 a window from 12:00 to 14:00 gives 120 and 240. The current
-                        // seconds are included, so the values are fractional until Convert.ToInt32
-                        // rounds them to the nearest whole minute further down.
+                        // The first offset is minutes from the current moment to the start, the
+                        // second minutes from the start to the end, as ShowConfig reads them back:
+                        // at 10:00 a window from 12:00 to 14:00 gives 120 and 120. The current
+                        // seconds are included, so the first value is fractional until
+                        // Convert.ToInt32 rounds it to the nearest whole minute further down.
                         f1Minute = System.Convert.ToDouble((inFlightTime - System.DateTime.Now).TotalMinutes);
-                        f2Minute = System.Convert.ToDouble((outFlightTime - System.DateTime.Now).TotalMinutes);
+                        f2Minute = System.Convert.ToDouble((outFlightTime - inFlightTime).TotalMinutes);
 
                         // A picked time already in the past is refused, and so is a window whose
                         // end comes before its start.
@@ -757,8 +758,7 @@ namespace UsbConfig
                             return null;
                         }
 
-                        // Each offset must fit in 65535 minutes, which is a little over 45 days
-                        // ahead of now.
+                        // Each offset must fit in 65535 minutes, which is a little over 45 days.
                         if (f1Minute > 65535 || f2Minute > 65535)
                         {
                             Message.Show(string.Format(Properties.Resources.l_083), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation);
