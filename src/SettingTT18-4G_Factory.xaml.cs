@@ -178,7 +178,7 @@ namespace UsbConfig
         {
             try
             {
-                // Unknow leaves the form untouched. Every other type first gets the same defaults
+                // Unknown leaves the form untouched. Every other type first gets the same defaults
                 // below, then has its type-specific rows switched on at the end, so the method can
                 // be called again after each read to reset the form.
                 if (deviceType == DeviceType.Unknown)

@@ -89,7 +89,7 @@ namespace UsbConfig
         }
 
         /// <summary>
-        /// Save stays disabled until ShowConfig runs. An UnKnown type returns before touching the
+        /// Save stays disabled until ShowConfig runs. An Unknown type returns before touching the
         /// ID controls.
         /// </summary>
         public void SetControls(DeviceType deviceType)
