@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Runtime.InteropServices;
-using BELROVEL.USBLibrary;
 using UsbConfig.Model;
 using Message = System.Windows.MessageBox;
 using System.Timers;
@@ -179,10 +178,10 @@ namespace UsbConfig
         {
             try
             {
-                // Unknow leaves the form untouched. Every other type first gets the same defaults
+                // Unknown leaves the form untouched. Every other type first gets the same defaults
                 // below, then has its type-specific rows switched on at the end, so the method can
                 // be called again after each read to reset the form.
-                if (deviceType == DeviceType.Unknow)
+                if (deviceType == DeviceType.Unknown)
                 {
                     return;
                 }
@@ -737,12 +736,13 @@ namespace UsbConfig
                             cbbOutflight_y.Text.Trim() + "/" + cbbOutflight_mm.Text.Trim() + "/" + cbbOutflight_d.Text.Trim() + " "
                             + cbbOutflight_h.Text.Trim() + ":" + cbbOutflight_m.Text.Trim() + ":00");
 
-                        // Both offsets are minutes from the current moment to each picked time: at
-                        // 10:00 a window from 12:00 to 14:00 gives 120 and 240. The current
-                        // seconds are included, so the values are fractional until Convert.ToInt32
-                        // rounds them to the nearest whole minute further down.
+                        // The first offset is minutes from the current moment to the start, the
+                        // second minutes from the start to the end, as ShowConfig reads them back:
+                        // at 10:00 a window from 12:00 to 14:00 gives 120 and 120. The current
+                        // seconds are included, so the first value is fractional until
+                        // Convert.ToInt32 rounds it to the nearest whole minute further down.
                         f1Minute = System.Convert.ToDouble((inFlightTime - System.DateTime.Now).TotalMinutes);
-                        f2Minute = System.Convert.ToDouble((outFlightTime - System.DateTime.Now).TotalMinutes);
+                        f2Minute = System.Convert.ToDouble((outFlightTime - inFlightTime).TotalMinutes);
 
                         // A picked time already in the past is refused, and so is a window whose
                         // end comes before its start.
@@ -758,8 +758,7 @@ namespace UsbConfig
                             return null;
                         }
 
-                        // Each offset must fit in 65535 minutes, which is a little over 45 days
-                        // ahead of now.
+                        // Each offset must fit in 65535 minutes, which is a little over 45 days.
                         if (f1Minute > 65535 || f2Minute > 65535)
                         {
                             Message.Show(string.Format(Properties.Resources.l_083), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1099,7 +1098,7 @@ namespace UsbConfig
                     // through to report null. The buffer is 25 bytes, so a reply longer than that
                     // loses its #, GetCmdPackage returns null and device.ID stays unset.
                     bytes = new byte[25];
-                    if (device.DType != DeviceType.Unknow)
+                    if (device.DType != DeviceType.Unknown)
                     {
                         isOK = TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000002")), ref bytes);
                     }
@@ -1161,7 +1160,7 @@ namespace UsbConfig
         {
             // Needs a device identified by GetDeviceInfo; every identified type is then read with
             // GetDeviceConfig_TT18D.
-            if (_Device == null || _Device.DType == DeviceType.Unknow)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -1177,7 +1176,7 @@ namespace UsbConfig
         {
             // Requires an identified device and otherwise returns false without writing anything;
             // the result is that of SetDeviceConfig_TT18D.
-            if (_Device == null || _Device.DType == DeviceType.Unknow)
+            if (_Device == null || _Device.DType == DeviceType.Unknown)
             {
                 return false;
             }
@@ -3315,7 +3314,7 @@ namespace UsbConfig
             // GetDeviceConfig.
             bool isOK = GetDeviceInfo(new Action<Device>((device) =>
             {
-                if (device == null || device.DType == DeviceType.Unknow)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;
@@ -3395,7 +3394,7 @@ namespace UsbConfig
             #region 写入工厂设备编号
             bool isOK = GetDeviceInfo(new Action<Device>((device) =>
             {
-                if (device == null || device.DType == DeviceType.Unknow)
+                if (device == null || device.DType == DeviceType.Unknown)
                 {
                     btnRead.IsEnabled = true;
                     btnSave.IsEnabled = true;
