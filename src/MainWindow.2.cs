@@ -106,7 +106,7 @@ namespace UsbConfig
                         try
                         {
                             config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(
-                                        Convert.ToDateTime(Convert.ToInt32(pieces[1]).ToString() + "/" +
+                                        Convert.ToDateTime((2000 + Convert.ToInt32(pieces[1])).ToString() + "/" +
                                         Convert.ToInt32(pieces[2]).ToString() + "/" + Convert.ToInt32(pieces[3]).ToString() +
                                         " " + Convert.ToInt32(pieces[4]).ToString() + ":" +
                                         Convert.ToInt32(pieces[5]).ToString() + ":" + Convert.ToInt32(pieces[6]).ToString()));

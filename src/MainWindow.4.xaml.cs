@@ -118,7 +118,7 @@ namespace UsbConfig
                     {
                         try
                         {
-                            _config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(Convert.ToInt32(rspParamsArry[1]).ToString() + "/" + Convert.ToInt32(rspParamsArry[2]).ToString() + "/" + Convert.ToInt32(rspParamsArry[3]).ToString() + " " + Convert.ToInt32(rspParamsArry[4]).ToString() + ":" + Convert.ToInt32(rspParamsArry[5]).ToString() + ":" + Convert.ToInt32(rspParamsArry[6]).ToString()));
+                            _config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime((2000 + Convert.ToInt32(rspParamsArry[1])).ToString() + "/" + Convert.ToInt32(rspParamsArry[2]).ToString() + "/" + Convert.ToInt32(rspParamsArry[3]).ToString() + " " + Convert.ToInt32(rspParamsArry[4]).ToString() + ":" + Convert.ToInt32(rspParamsArry[5]).ToString() + ":" + Convert.ToInt32(rspParamsArry[6]).ToString()));
                         }
                         catch (Exception) { }
                     }

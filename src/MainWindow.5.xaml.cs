@@ -186,7 +186,7 @@ namespace UsbConfig
                             // thread's current culture. DateTimeUtil.GetUTCTimestamp then converts
                             // the resulting DateTime. Any failure along the way leaves
                             // DeviceDateTime unchanged.
-                            config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(Convert.ToInt32(tempResult[1]).ToString() + "/" + Convert.ToInt32(tempResult[2]).ToString() + "/" + Convert.ToInt32(tempResult[3]).ToString() + " " + Convert.ToInt32(tempResult[4]).ToString() + ":" + Convert.ToInt32(tempResult[5]).ToString() + ":" + Convert.ToInt32(tempResult[6]).ToString()));
+                            config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime((2000 + Convert.ToInt32(tempResult[1])).ToString() + "/" + Convert.ToInt32(tempResult[2]).ToString() + "/" + Convert.ToInt32(tempResult[3]).ToString() + " " + Convert.ToInt32(tempResult[4]).ToString() + ":" + Convert.ToInt32(tempResult[5]).ToString() + ":" + Convert.ToInt32(tempResult[6]).ToString()));
                         }
                         catch (Exception ex) { }
                     }

@@ -592,7 +592,7 @@ namespace UsbConfig
 						{
 							// The fields are rebuilt as "y/M/d H:m:s" without leading zeros and
 							// parsed with Convert.ToDateTime, then stored as a UTC timestamp.
-							config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(Convert.ToInt32(cmdPackage[1]).ToString() + "/" + Convert.ToInt32(cmdPackage[2]).ToString() + "/" + Convert.ToInt32(cmdPackage[3]).ToString() + " " + Convert.ToInt32(cmdPackage[4]).ToString() + ":" + Convert.ToInt32(cmdPackage[5]).ToString() + ":" + Convert.ToInt32(cmdPackage[6]).ToString()));
+							config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime((2000 + Convert.ToInt32(cmdPackage[1])).ToString() + "/" + Convert.ToInt32(cmdPackage[2]).ToString() + "/" + Convert.ToInt32(cmdPackage[3]).ToString() + " " + Convert.ToInt32(cmdPackage[4]).ToString() + ":" + Convert.ToInt32(cmdPackage[5]).ToString() + ":" + Convert.ToInt32(cmdPackage[6]).ToString()));
 						}
 						catch (Exception)
 						{

@@ -738,8 +738,8 @@ namespace UsbConfig
             MessageBoxResult result = MessageBox.Show(Properties.Resources.l_092, Properties.Resources.l_060, MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result == MessageBoxResult.Yes)
             {
-                // Exit happens asynchronously once DQ's background task finishes, not before this
-                // handler returns.
+                // The window stays until DQ's background task finishes; its callback ends the process.
+                e.Cancel = true;
                 DQ((status) =>
                 {
                     e.Cancel = false;

@@ -508,7 +508,7 @@ namespace UsbConfig
                                 // with the thread's current culture. A reply that fails to parse
                                 // is swallowed and leaves DeviceDateTime unset.
                                 var utcTime = Convert.ToDateTime(
-                                    Convert.ToInt32(strs[1]).ToString() + "/" +
+                                    (2000 + Convert.ToInt32(strs[1])).ToString() + "/" +
                                     Convert.ToInt32(strs[2]).ToString() + "/" +
                                     Convert.ToInt32(strs[3]).ToString() + " " +
                                     Convert.ToInt32(strs[4]).ToString() + ":" +

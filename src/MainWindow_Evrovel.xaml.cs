@@ -1971,7 +1971,7 @@ namespace UsbConfig
                             // GetUTCTimestamp. The write side sends DateTime.UtcNow with a
                             // two-digit year, so the two sides round-trip in UTC.
                             config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(
-                                Convert.ToInt32(cmds[1]) + "/" +
+                                (2000 + Convert.ToInt32(cmds[1])) + "/" +
                                 Convert.ToInt32(cmds[2]) + "/" +
                                 Convert.ToInt32(cmds[3]) + " " +
                                 Convert.ToInt32(cmds[4]) + ":" +
@@ -3454,8 +3454,9 @@ namespace UsbConfig
             if (ret == MessageBoxResult.Yes)
             {
                 // The window closes only after the DQ write has been attempted, whatever its
-                // result. Returning without setting e.Cancel lets the close go ahead now, and
-                // Environment.Exit ends the process when the callback runs.
+                // result. The close is held here, and Environment.Exit ends the process when the
+                // callback runs.
+                e.Cancel = true;
                 DQ(delegate (bool isOK) {
                     
                     e.Cancel = false;

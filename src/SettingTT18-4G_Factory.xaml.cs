@@ -1273,12 +1273,12 @@ namespace UsbConfig
                     if (frame != null && frame.Length == 7)
                     {
                         // The six fields are converted to integers and joined as year/month/day
-                        // hour:minute:second, so 24,03,05,08,07,09 becomes 24/3/5 8:7:9.
+                        // hour:minute:second, so 24,03,05,08,07,09 becomes 2024/3/5 8:7:9.
                         // Convert.ToDateTime parses that with the thread's current culture, and
                         // DateTimeUtil.GetUTCTimestamp turns it into the stored timestamp. A
                         // non-numeric field throws and ends the whole read through the outer
                         // catch.
-                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime(System.Convert.ToInt32(frame[1]).ToString() + "/" +
+                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime((2000 + System.Convert.ToInt32(frame[1])).ToString() + "/" +
                             System.Convert.ToInt32(frame[2]).ToString() + "/" +
                             System.Convert.ToInt32(frame[3]).ToString() + " " +
                             System.Convert.ToInt32(frame[4]).ToString() + ":" +
@@ -2061,7 +2061,7 @@ namespace UsbConfig
                     {
                         // Same date rebuilding as in the TT18D read: six integers joined and
                         // parsed with the thread's current culture, then turned into a timestamp.
-                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime(System.Convert.ToInt32(frame[1]).ToString() + "/" +
+                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime((2000 + System.Convert.ToInt32(frame[1])).ToString() + "/" +
                             System.Convert.ToInt32(frame[2]).ToString() + "/" +
                             System.Convert.ToInt32(frame[3]).ToString() + " " +
                             System.Convert.ToInt32(frame[4]).ToString() + ":" +
@@ -2610,7 +2610,7 @@ namespace UsbConfig
                     if (frame != null && frame.Length == 7)
                     {
                         // Same date rebuilding as in the TT18D read.
-                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime(System.Convert.ToInt32(frame[1]).ToString() + "/" +
+                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(System.Convert.ToDateTime((2000 + System.Convert.ToInt32(frame[1])).ToString() + "/" +
                             System.Convert.ToInt32(frame[2]).ToString() + "/" +
                             System.Convert.ToInt32(frame[3]).ToString() + " " +
                             System.Convert.ToInt32(frame[4]).ToString() + ":" +
@@ -3724,15 +3724,15 @@ namespace UsbConfig
         }
 
         /// <summary>
-        /// Asks with l_092 before closing. No cancels the close; Yes leaves it allowed and starts
-        /// DQ, whose callback ends the process with Environment.Exit(0) whatever the write result
-        /// was.
+        /// Asks with l_092 before closing. No cancels the close; Yes holds it and starts DQ, whose
+        /// callback ends the process with Environment.Exit(0) whatever the write result was.
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             MessageBoxResult dr = Message.Show(Properties.Resources.l_092, Properties.Resources.l_060, MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (dr == MessageBoxResult.Yes)
             {
+                e.Cancel = true;
                 DQ((isOK) =>
                 {
 

@@ -631,7 +631,7 @@ namespace UsbConfig
                     {
                         // The six fields are re-joined as "y/m/d h:m:s". Convert.ToInt32 drops any
                         // leading zeros, and the result is parsed with the current culture.
-                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(Convert.ToInt32(items[1]) + "/" + Convert.ToInt32(items[2]) + "/" + Convert.ToInt32(items[3]) + " " + Convert.ToInt32(items[4]) + ":" + Convert.ToInt32(items[5]) + ":" + Convert.ToInt32(items[6])));
+                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime((2000 + Convert.ToInt32(items[1])) + "/" + Convert.ToInt32(items[2]) + "/" + Convert.ToInt32(items[3]) + " " + Convert.ToInt32(items[4]) + ":" + Convert.ToInt32(items[5]) + ":" + Convert.ToInt32(items[6])));
                     }
 
 

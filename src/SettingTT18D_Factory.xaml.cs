@@ -906,11 +906,11 @@ namespace UsbConfig
                     msgs = GetCmdPackage(System.Text.Encoding.ASCII.GetString(bytes, 0, bytes.Length));
                     // Reply holds year, month, day, hour, minute and second as separate fields.
                     // Each is run through Convert.ToInt32 to drop leading zeros, so
-                    // "24","01","05","09","03","07" becomes "24/1/5 9:3:7" before parsing. Parsing
-                    // uses the current culture's date order.
+                    // "24","01","05","09","03","07" becomes "2024/1/5 9:3:7" before parsing. The
+                    // four-digit year comes first in every culture's parse.
                     if (msgs != null && msgs.Length == 7)
                     {
-                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime(Convert.ToInt32(msgs[1]).ToString() + "/" +
+                        config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(Convert.ToDateTime((2000 + Convert.ToInt32(msgs[1])).ToString() + "/" +
                                                                                                  Convert.ToInt32(msgs[2]).ToString() + "/" +
                                                                                                  Convert.ToInt32(msgs[3]).ToString() + " " +
                                                                                                  Convert.ToInt32(msgs[4]).ToString() + ":" +

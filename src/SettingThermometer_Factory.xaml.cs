@@ -829,6 +829,7 @@ namespace UsbConfig
 
             if (result == MessageBoxResult.Yes)
             {
+                e.Cancel = true;
                 DQ(status =>
                 {
                     e.Cancel = false;

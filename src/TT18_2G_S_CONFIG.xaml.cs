@@ -128,12 +128,12 @@ namespace UsbConfig
                         try
                         {
                             // Each part is passed through Convert.ToInt32 and back to text, which
-                            // strips leading zeros, so "09" becomes "9". The "y/M/d H:m:s" style
-                            // string is then parsed by Convert.ToDateTime using the thread's
-                            // current culture, which expands the two-digit year by that culture's
-                            // calendar rules. A parse failure leaves the previous time in place.
+                            // strips leading zeros, so "09" becomes "9"; the two-digit year is
+                            // taken as 2000 plus its value. The "yyyy/M/d H:m:s" string is then
+                            // parsed by Convert.ToDateTime, which reads a four-digit year first in
+                            // any culture. A parse failure leaves the previous time in place.
                             config.DeviceDateTime = DateTimeUtil.GetUTCTimestamp(
-                                Convert.ToDateTime(Convert.ToInt32(Fields[1]).ToString() + "/" +
+                                Convert.ToDateTime((2000 + Convert.ToInt32(Fields[1])).ToString() + "/" +
                                 Convert.ToInt32(Fields[2]).ToString() + "/" +
                                 Convert.ToInt32(Fields[3]).ToString() + " " +
                                 Convert.ToInt32(Fields[4]).ToString() + ":" +
