@@ -390,6 +390,10 @@ namespace UsbConfig
         /// </summary>
         public void Test()
         {
+            // A fresh 16-slot array means that slots for skipped steps stay null, which
+            // GetIsPasses writes out as empty CSV cells.
+            IsPasses = new string[16];
+            IMEI = string.Empty;
             // These starting values are always replaced before use, because every branch that
             // fails to parse returns early.
             double setting_t = 20;
@@ -508,10 +512,6 @@ namespace UsbConfig
                 return;
             }
 
-            // A fresh 16-slot array means that slots for skipped steps stay null, which
-            // GetIsPasses writes out as empty CSV cells.
-            IsPasses = new string[16];
-            IMEI = string.Empty;
             // Clears the message left by the previous run.
             ShowErrMsg(true, "");
 

@@ -271,6 +271,13 @@ public partial class SamplingTT20 : Window
 
 	public void Test()
 	{
+		// One entry per step, in img_01..img_16 order, matching the CSV header. SaveLog rejects
+		// any other length. Steps not reached stay null and become empty CSV fields.
+		IsPasses = new string[16];
+		// Cleared so a previous unit's IMEI is never reused. StopTest writes a CSV record only
+		// when IMEI is set, and it is read only just before the 4G step. A run stopped earlier
+		// therefore leaves no record.
+		IMEI = string.Empty;
 		double setting_t = 20.0;
 		double setting_t1 = 20.0;
 		try
@@ -348,13 +355,6 @@ public partial class SamplingTT20 : Window
 			StopTest(status: false, "gps搜星时间设置有误！");
 			return;
 		}
-		// One entry per step, in img_01..img_16 order, matching the CSV header. SaveLog rejects
-		// any other length. Steps not reached stay null and become empty CSV fields.
-		IsPasses = new string[16];
-		// Cleared so a previous unit's IMEI is never reused. StopTest writes a CSV record only
-		// when IMEI is set, and it is read only just before the 4G step. A run stopped earlier
-		// therefore leaves no record.
-		IMEI = string.Empty;
 		// An empty message with isOK true clears the label and sets its colour back to
 		// green-yellow.
 		ShowErrMsg(isOK: true, "");
@@ -386,12 +386,17 @@ public partial class SamplingTT20 : Window
 			if (TM_ReadDeviceData(236, BytesUtil.ToInt(BytesUtil.FromHexString("03000911")), ref buffer))
 			{
 				string modelInfo = Encoding.ASCII.GetString(buffer);
-				// Only a model string holding both "TT20" and "Single" sets a model. Otherwise the
-				// internal temperature step is not run: its icon shows Right and IsPasses[5] stays
-				// null.
+				// A model string holding both "TT20" and "Single" is a TT20SI, and one whose first
+				// part is "TT20SE" (as GetDeviceInfo names it) a TT20SE. Otherwise the internal
+				// temperature step is not run: its icon shows Right and IsPasses[5] stays null.
 				if (modelInfo.Contains("TT20") && modelInfo.Contains("Single"))
 				{
 					model = "TT20SI";
+				}
+				string[] modelPackage = GetCmdPackage(modelInfo);
+				if (modelPackage != null && modelPackage.Length > 1 && modelPackage[1].ToUpper().Split('_')[0] == "TT20SE")
+				{
+					model = "TT20SE";
 				}
 			}
 			base.Dispatcher.BeginInvoke((Action)delegate

@@ -534,6 +534,13 @@ namespace UsbConfig
     /// </summary>
     public void Test()
     {
+      // Sixteen slots, one per step, matching SaveLog's length check; slots of steps that are
+      // never reached stay null and become empty CSV cells.
+      IsPasses = new string[16];
+      // IMEI is cleared at every run so that the TT19 4G step reads this unit's IMEI instead of
+      // keeping the previous one; until that step succeeds StopTest has no IMEI and writes no
+      // record, so a unit failing earlier, or of any other model, leaves no line in any CSV file.
+      IMEI = string.Empty;
       // Entered on the UI thread with IsRunning already set by USBEventHandler or btnCheck_Click.
       // The device type is read synchronously first because the choice below depends on it; a type
       // no branch lists ends the run through StopTest with an empty message, which shows nothing
@@ -734,13 +741,6 @@ namespace UsbConfig
       }
       #endregion
 
-      // Sixteen slots, one per step, matching SaveLog's length check; slots of steps that are
-      // never reached stay null and become empty CSV cells.
-      IsPasses = new string[16];
-      // IMEI is cleared so that the 4G step reads this unit's IMEI instead of keeping the previous
-      // one; until that step succeeds StopTest has no IMEI and writes no record, so a unit failing
-      // earlier leaves no line in any CSV file.
-      IMEI = string.Empty;
       // Clears the large result label, in the pass colour, before the run.
       ShowErrMsg(true, "");
 
