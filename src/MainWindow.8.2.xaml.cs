@@ -1,6 +1,8 @@
+using System;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using System.Net.Sockets;
 using Microsoft.Win32;
 using System.Windows.Threading;
@@ -31,22 +33,22 @@ namespace UsbConfig {
             // 工具栏
             tbarMenu = new ToolBar();
             imgRead = new Image();
-            btnRead = new Button { Content = imgRead };
+            btnRead = new Button { Content = AddChildren(new StackPanel(), imgRead, new TextBlock { Text = "Read" }) };
             btnRead.Click += btnRead_Click;
             imgSave = new Image();
-            btnSave = new Button { Content = imgSave };
+            btnSave = new Button { Content = AddChildren(new StackPanel(), imgSave, new TextBlock { Text = "Save" }) };
             btnSave.Click += btnSave_Click;
             imgInitialize = new Image();
-            btnInitialize = new Button { Content = imgInitialize };
+            btnInitialize = new Button { Content = AddChildren(new StackPanel(), imgInitialize, new TextBlock { Text = "Initialize" }) };
             btnInitialize.Click += btnInitialization_Click;
             imgDFU = new Image();
-            btnDFU = new Button { Content = imgDFU };
+            btnDFU = new Button { Content = AddChildren(new StackPanel(), imgDFU, new TextBlock { Text = "Upgrade" }) };
             btnDFU.Click += btnDFU_Click;
             imgInfo = new Image();
-            btnInfo = new Button { Content = imgInfo };
+            btnInfo = new Button { Content = AddChildren(new StackPanel(), imgInfo, new TextBlock { Text = "About" }) };
             btnInfo.Click += btnInfo_Click;
             imgExit = new Image();
-            btnExit = new Button { Content = imgExit };
+            btnExit = new Button { Content = AddChildren(new StackPanel(), imgExit, new TextBlock { Text = "Exit" }) };
             btnExit.Click += btnExit_Click;
             tbarMenu.Items.Add(btnRead);
             tbarMenu.Items.Add(btnSave);
@@ -57,10 +59,10 @@ namespace UsbConfig {
 
             // 设备信息
             txtID = new TextBox();
-            imgCopyID = new Image();
+            imgCopyID = new Image { Source = new BitmapImage(new Uri("/Resources/Images/Copy.png", UriKind.Relative)), Width = 16, Height = 16 };
             imgCopyID.MouseLeftButtonDown += imgCopyID_MouseLeftButtonDown;
             txtDeviceDateTime = new TextBox();
-            ccbAutoAdd = new CheckBox();
+            ccbAutoAdd = new CheckBox { Content = "Auto increase ID" };
 
             // APN
             cbbAPNType = new ComboBox();
@@ -68,7 +70,7 @@ namespace UsbConfig {
             txtAPN = new TextBox();
             txtAPNName = new TextBox();
             txtAPNPassword = new TextBox();
-            ccbDNS = new CheckBox();
+            ccbDNS = new CheckBox { Content = "DNS" };
             ccbDNS.Click += ccbDNS_Click;
             txtDNS1 = new TextBox();
             txtDNS2 = new TextBox();
@@ -97,7 +99,7 @@ namespace UsbConfig {
             cbbRecordingInterval = new ComboBox();
             cbbRecordingInterval.SelectionChanged += cbbRecordingInterval_SelectionChanged;
             labRecordingInterval = new Label();
-            layoutWorkingMode = LayoutColumns(new Grid(), cbbWorkingMode, txtRecordingInterval, cbbRecordingInterval, labRecordingInterval);
+            layoutWorkingMode = LayoutColumns(new Grid(), cbbWorkingMode);
 
             // 上报间隔
             cbbReportingInterval = new ComboBox();
@@ -110,7 +112,7 @@ namespace UsbConfig {
             layoutMultiplePackagesCount = LayoutColumns(new Grid(), txtMultiplePackagesCount, labMultiplePackagesCount);
 
             // 飞行模式
-            ccbFlight = new CheckBox();
+            ccbFlight = new CheckBox { Content = "Flight mode" };
             ccbFlight.Click += ccbFlight_Click;
             layoutFlight = LayoutColumns(new Grid(), ccbFlight);
             cbbInflight_y = new ComboBox();
@@ -127,37 +129,38 @@ namespace UsbConfig {
             layoutOutflight = LayoutColumns(new Grid(), cbbOutflight_y, cbbOutflight_mm, cbbOutflight_d, cbbOutflight_h, cbbOutflight_m);
 
             // 关机方式
-            rbtnButtonShutdown1 = new RadioButton();
-            rbtnButtonShutdown2 = new RadioButton();
+            rbtnButtonShutdown1 = new RadioButton { Content = "Button shutdown on" };
+            rbtnButtonShutdown2 = new RadioButton { Content = "Button shutdown off" };
             layoutShutdown = LayoutColumns(new Grid(), rbtnButtonShutdown1, rbtnButtonShutdown2);
 
             gDeviceConfig = AddChildren(new StackPanel(),
                 layoutAPN, layoutWiFi, layoutDHCPIP, layoutStaticIP, layoutWorkingMode,
+                LayoutColumns(new Grid(), txtRecordingInterval, cbbRecordingInterval, labRecordingInterval),
                 layoutReportingInterval, layoutMultiplePackagesCount, layoutFlight,
                 layoutInflight, layoutOutflight, layoutShutdown);
 
             // 温度单位
-            rbtnTemperatureUnit0 = new RadioButton();
+            rbtnTemperatureUnit0 = new RadioButton { Content = "℃" };
             rbtnTemperatureUnit0.Checked += rbtnTemperatureUnit0_Checked;
-            rbtnTemperatureUnit1 = new RadioButton();
+            rbtnTemperatureUnit1 = new RadioButton { Content = "℉" };
             rbtnTemperatureUnit1.Checked += rbtnTemperatureUnit1_Checked;
-            gbTemperatureUnit = Group(new GroupBox(), rbtnTemperatureUnit0, rbtnTemperatureUnit1);
+            gbTemperatureUnit = Group(new GroupBox { Header = "Temperature unit" }, rbtnTemperatureUnit0, rbtnTemperatureUnit1);
 
             // 协议类型
             cbbProtocolType = new ComboBox();
             cbbProtocolType.SelectionChanged += cbbProtocolType_SelectionChanged;
-            gbProtocolType = Group(new GroupBox(), cbbProtocolType);
+            gbProtocolType = Group(new GroupBox { Header = "Protocol" }, cbbProtocolType);
 
             // TCP
             txtIP = new ComboBox { IsEditable = true };
             txtPort = new ComboBox { IsEditable = true };
             layoutProtocolType = LayoutColumns(new Grid(), txtIP, txtPort);
-            gTcp = Group(new GroupBox(), layoutProtocolType);
+            gTcp = Group(new GroupBox { Header = "Server" }, layoutProtocolType);
 
             // HTTP
             txtHttpURL = new TextBox();
             txtHttpPort = new TextBox();
-            gHttp = Group(new GroupBox(), txtHttpURL, txtHttpPort);
+            gHttp = Group(new GroupBox { Header = "HTTP" }, txtHttpURL, txtHttpPort);
 
             // MQTT
             txtMqttIP = new TextBox();
@@ -166,16 +169,16 @@ namespace UsbConfig {
             txtMqttSubscribeTopic = new TextBox();
             txtMqttUserName = new TextBox();
             txtMqttPassword = new TextBox();
-            gMqtt = Group(new GroupBox(), txtMqttIP, txtMqttPort, txtMqttPublishTopic, txtMqttSubscribeTopic, txtMqttUserName, txtMqttPassword);
+            gMqtt = Group(new GroupBox { Header = "MQTT" }, txtMqttIP, txtMqttPort, txtMqttPublishTopic, txtMqttSubscribeTopic, txtMqttUserName, txtMqttPassword);
 
             // GPS
             labGPSOpen = new Label();
-            ccbGPSOpenTime = new CheckBox();
+            ccbGPSOpenTime = new CheckBox { Content = "On" };
             ccbGPSOpenTime.Checked += ccbGPSOpenTime_Checked;
             ccbGPSOpenTime.Unchecked += ccbGPSOpenTime_Unchecked;
             txtGPSOpenTime = new TextBox();
             labGPSOpenTime = new Label();
-            gbGps = Group(new GroupBox(), labGPSOpen, ccbGPSOpenTime, txtGPSOpenTime, labGPSOpenTime);
+            gbGps = Group(new GroupBox { Header = "GPS" }, labGPSOpen, ccbGPSOpenTime, txtGPSOpenTime, labGPSOpenTime);
 
             // 温湿度报警
             txtHT = new TextBox();
@@ -187,7 +190,7 @@ namespace UsbConfig {
             layoutRH = LayoutColumns(new Grid(), txtHH, txtLH);
             txtTempRhInterval = new TextBox();
             layoutTempRhInterval = LayoutColumns(new Grid(), txtTempRhInterval);
-            ccbBuzzeringTime = new CheckBox();
+            ccbBuzzeringTime = new CheckBox { Content = "Buzzer" };
             layoutBuzzeringTime = LayoutColumns(new Grid(), ccbBuzzeringTime);
             gbTempRh = Group(new GroupBox(), txtHT, labHT, txtLT, labLT, layoutRH, layoutTempRhInterval, layoutBuzzeringTime);
 
@@ -206,12 +209,12 @@ namespace UsbConfig {
             // 光照 / 振动 / CO2
             txtHighLight = new TextBox();
             txtlowLight = new TextBox();
-            gbLight = Group(new GroupBox(), txtHighLight, txtlowLight);
+            gbLight = Group(new GroupBox { Header = "Light alarm" }, txtHighLight, txtlowLight);
             txtHighVibration = new TextBox();
-            gbVibration = Group(new GroupBox(), txtHighVibration);
+            gbVibration = Group(new GroupBox { Header = "Vibration alarm" }, txtHighVibration);
             txtHighCO2 = new TextBox();
             txtlowCO2 = new TextBox();
-            gbCO2 = Group(new GroupBox(), txtHighCO2, txtlowCO2);
+            gbCO2 = Group(new GroupBox { Header = "CO2 alarm" }, txtHighCO2, txtlowCO2);
 
             // 校准
             txtTempCalibration = new TextBox();
@@ -227,27 +230,27 @@ namespace UsbConfig {
 
             // 命令
             txtCMD = new TextBox();
-            btnSendCMD = new Button();
+            btnSendCMD = new Button { Content = "Send" };
             btnSendCMD.Click += btnSendCMD_Click;
-            btnReadCMD = new Button();
+            btnReadCMD = new Button { Content = "Read" };
             btnReadCMD.Click += btnReadCMD_Click;
-            btnClearDataFlash = new Button();
+            btnClearDataFlash = new Button { Content = "Clear data" };
             btnClearDataFlash.Click += btnClearDataFlash_Click;
-            btnPDF = new Button();
+            btnPDF = new Button { Content = "PDF" };
             btnPDF.Click += btnPDF_Click;
             labHardware = new TextBlock();
-            btnConfigTemp = new Button();
+            btnConfigTemp = new Button { Content = "Save template" };
             btnConfigTemp.Click += btnConfigTemp_Click;
 
             // CCID / IMEI
             labCCIDTitle = new Label();
             labCCID = new Label();
-            btnCopyCCID = new Button();
+            btnCopyCCID = new Button { Content = "Copy CCID" };
             btnCopyCCID.Click += btnCopyCCID_Click;
             layoutCCID = AddChildren(new StackPanel { Orientation = Orientation.Horizontal }, labCCIDTitle, labCCID, btnCopyCCID);
             labIMEITitle = new Label();
             labIMEI = new Label();
-            btnCopyIMEI = new Button();
+            btnCopyIMEI = new Button { Content = "Copy IMEI" };
             btnCopyIMEI.Click += btnCopyIMEI_Click;
             layoutIMEI = AddChildren(new StackPanel { Orientation = Orientation.Horizontal }, labIMEITitle, labIMEI, btnCopyIMEI);
 

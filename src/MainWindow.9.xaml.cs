@@ -73,9 +73,12 @@ namespace UsbConfig
                 this.txtIP.Text = "";
                 this.txtPort.Text = "";
 
-                // The TT19 family offers only the fixed recording intervals 5, 10, 15, 30 and 60.
-                // Every other model gets each whole value from 1 to 60.
-                if (deviceType == DeviceType.TT19 || deviceType == DeviceType.TT19EX || deviceType == DeviceType.TT19SI || deviceType == DeviceType.TT19SE)
+                // The TT20 family carries temperature only: it is laid out as the TT19 family
+                // without the humidity rows.
+                bool isTT20 = deviceType == DeviceType.TT20 || deviceType == DeviceType.TT20SI || deviceType == DeviceType.TT20SE;
+                // The TT19 and TT20 families offer only the fixed recording intervals 5, 10, 15,
+                // 30 and 60. Every other model gets each whole value from 1 to 60.
+                if (deviceType == DeviceType.TT19 || deviceType == DeviceType.TT19EX || deviceType == DeviceType.TT19SI || deviceType == DeviceType.TT19SE || isTT20)
                 {
                     this.cbbRecordingInterval.ItemsSource = new string[] { "5", "10", "15", "30", "60" };
                 }
@@ -283,20 +286,20 @@ namespace UsbConfig
 
                     this.btnClearDataFlash.Visibility = System.Windows.Visibility.Visible;
                 }
-                else if (deviceType == DeviceType.TT19 || deviceType == DeviceType.TT19SI)
+                else if (deviceType == DeviceType.TT19 || deviceType == DeviceType.TT19SI || deviceType == DeviceType.TT20 || deviceType == DeviceType.TT20SI)
                 {
                     this.layoutAPN.Visibility = System.Windows.Visibility.Visible;
 
                     this.gbTemperatureUnit.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempRh.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempRh.Header = Properties.Resources.l_109;
-                    this.layoutRH.Visibility = System.Windows.Visibility.Visible;
+                    this.layoutRH.Visibility = isTT20 ? Visibility.Hidden : Visibility.Visible;
                     this.layoutWorkingMode.Visibility = System.Windows.Visibility.Visible;
                     this.layoutShutdown.Visibility = System.Windows.Visibility.Visible;
                     this.cbbWorkingMode.ItemsSource = new string[] { "Turn off", "Turn on" };
                     // On GPS-capable models the open-time field is hidden and only the GPS switch
                     // with the l_128 label is shown.
-                    if (deviceType == DeviceType.TT19)
+                    if (deviceType == DeviceType.TT19 || deviceType == DeviceType.TT20)
                     {
                         this.gbGps.Visibility = System.Windows.Visibility.Visible;
                         this.labGPSOpen.Content = Properties.Resources.l_128;
@@ -307,7 +310,7 @@ namespace UsbConfig
                     this.gbVibration.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempCalibration.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempCalibration.Header = (string)Properties.Resources.l_111;
-                    this.layoutRHCalibration.Visibility = System.Windows.Visibility.Visible;
+                    this.layoutRHCalibration.Visibility = isTT20 ? Visibility.Hidden : Visibility.Visible;
 
                 	// Firmware 1.7 and later uses the dropdown recording interval and the
                 	// reporting interval, and the working mode is locked. Older firmware instead
@@ -328,14 +331,14 @@ namespace UsbConfig
                         this.layoutMultiplePackagesCount.Visibility = Visibility.Visible;
                     }
                 }
-                else if (deviceType == DeviceType.TT19EX || deviceType == DeviceType.TT19SE)
+                else if (deviceType == DeviceType.TT19EX || deviceType == DeviceType.TT19SE || deviceType == DeviceType.TT20SE)
                 {
                     this.layoutAPN.Visibility = System.Windows.Visibility.Visible;
 
                     this.gbTemperatureUnit.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempRh.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempRh.Header = Properties.Resources.l_109;
-                    this.layoutRH.Visibility = System.Windows.Visibility.Visible;
+                    this.layoutRH.Visibility = isTT20 ? Visibility.Hidden : Visibility.Visible;
                     // The EX/SE models have a second temperature/humidity channel with its own
                     // limits and calibration.
                     this.gbTempRh1.Visibility = System.Windows.Visibility.Visible;
@@ -354,7 +357,7 @@ namespace UsbConfig
                     this.gbVibration.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempCalibration.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempCalibration.Header = (string)Properties.Resources.l_111;
-                    this.layoutRHCalibration.Visibility = System.Windows.Visibility.Visible;
+                    this.layoutRHCalibration.Visibility = isTT20 ? Visibility.Hidden : Visibility.Visible;
                     this.gbTempCalibration1.Visibility = System.Windows.Visibility.Visible;
                     this.gbTempCalibration1.Header = (string)Properties.Resources.l_112;
 
