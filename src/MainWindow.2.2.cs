@@ -193,7 +193,7 @@ namespace UsbConfig
                         bSave = Encoding.ASCII.GetBytes(
                             string.Format("*{0},015,{1},{2},{3}#",
                             Password,
-                            !System.Text.RegularExpressions.Regex.IsMatch(config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 1 : 0,
+                            !System.Text.RegularExpressions.Regex.IsMatch(config.HttpUrl, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 1 : 0,
                             config.HttpUrl,
                             config.Port)
                             );
@@ -377,7 +377,7 @@ namespace UsbConfig
                     //保存结束
                     if (!GetDeviceConfig(new Action<DeviceConfig>(delegate (DeviceConfig newconfig)
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         IsSaving = false;
 
                         #region 回调函数
@@ -426,8 +426,6 @@ namespace UsbConfig
                 }
             });
             tSave.Start();
-
-            IsSaving = false;
 
             // True means only that the save task was started. The real outcome arrives later
             // through onSetDeviceConfig.
