@@ -442,8 +442,9 @@ namespace UsbConfig
                 // and any exception both leave _DeviceConfig holding the previous configuration.
                 this._DeviceConfig = config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
     }
