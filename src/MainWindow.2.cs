@@ -465,8 +465,6 @@ namespace UsbConfig
 
             }).Start();
 
-            IsReading = false;
-
             return true;
         }
 
@@ -611,7 +609,7 @@ namespace UsbConfig
 
                     if (config.Hardware.ToUpper().Contains("HTTP"))
                     {
-                        extype = $"*{Password},015,{(Regex.IsMatch(config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1)},{config.HttpUrl},{config.Port}#";
+                        extype = $"*{Password},015,{(Regex.IsMatch(config.HttpUrl, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1)},{config.HttpUrl},{config.Port}#";
                         buffer = Encoding.ASCII.GetBytes(extype);
                         if (!TM_WriteDeviceData((Byte)0xCE, 805306368, buffer))
                         {
@@ -777,8 +775,6 @@ namespace UsbConfig
                     }));
                 }
             }).Start();
-
-            IsSaving = false;
 
             return true;
         }
