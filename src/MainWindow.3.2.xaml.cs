@@ -838,8 +838,6 @@ namespace UsbConfig
             });
             thread.Start();
 
-            this.IsReading = false;
-
             return true;
         }
         #endregion
