@@ -340,7 +340,6 @@ namespace UsbConfig
             });
             t.Start();
 
-            IsSaving = false;
             return true;
         }
 
@@ -800,7 +799,6 @@ namespace UsbConfig
             t.Start();
 
            
-            IsReading = false;
             return true;
         }
 
