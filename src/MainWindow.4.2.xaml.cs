@@ -363,7 +363,6 @@ namespace UsbConfig
             // The method returns as soon as the task is started. The real outcome arrives only
             // through the callback.
             task.Start();
-            this.IsSaving = false;
             return true;
         }
 
@@ -768,7 +767,6 @@ namespace UsbConfig
             // The method returns as soon as the task is started. The configuration or null arrives
             // later on the UI thread.
             task.Start();
-            this.IsReading = false;
             return true;
         }
     }
