@@ -436,7 +436,6 @@ namespace UsbConfig
                     this.Dispatcher.BeginInvoke(new Action(() => { if (onGetDeviceConfig != null) onGetDeviceConfig(null); }));
                 }
             }).Start();
-            IsReading = false;
             // True means only that the background read was started; the configuration or null
             // arrives later through the callback.
             return true;
@@ -656,7 +655,6 @@ namespace UsbConfig
                     this.Dispatcher.BeginInvoke(new Action(() => { if (onSetDeviceConfig != null) onSetDeviceConfig(false); }));
                 }
             }).Start();
-            IsSaving = false;
             // True means only that the save task was started; success or failure comes through
             // onSetDeviceConfig.
             return true;
