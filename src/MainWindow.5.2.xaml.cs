@@ -318,7 +318,6 @@ namespace UsbConfig
                 #endregion
             }).Start();
 
-            this.IsSaving = false;
             return true;
         }
 
@@ -955,7 +954,6 @@ namespace UsbConfig
                 #endregion
             }).Start();
 
-            this.IsReading = false;
             return true;
         }
     }
