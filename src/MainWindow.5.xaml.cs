@@ -748,7 +748,6 @@ namespace UsbConfig
             });
             // Start queues the body to run asynchronously; this method does not wait for it.
             _task.Start();
-            IsReading = false;
             // True means only that the read was started; success or failure is reported later
             // through onGetDeviceConfig.
             return true;
