@@ -519,7 +519,6 @@ namespace UsbConfig
 					}
 				}), new object[0]);
 			}).Start();
-			this.IsSaving = false;
 			return true;
 		}
 
@@ -911,7 +910,6 @@ namespace UsbConfig
 					}), new object[0]);
 				}
 			}).Start();
-			this.IsReading = false;
 			return true;
 		}
 	}
