@@ -668,7 +668,6 @@ namespace UsbConfig
             // command is written.
             task.Start();
 
-            IsSaving = false;
             return true;
         }
 
