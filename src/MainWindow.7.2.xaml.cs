@@ -77,7 +77,7 @@ namespace UsbConfig
 
         /// <summary>
         /// Sends "#DQ" on a worker thread and reports the result back on the UI thread. The
-        /// callback is skipped only if an exception is thrown before it is queued. Window_Closing
+        /// callback is queued with false if an exception is thrown before it is queued. Window_Closing
         /// relies on this callback to end the process.
         /// </summary>
         private void DQ(Action<bool> onDQ)
@@ -114,6 +114,10 @@ namespace UsbConfig
                 }
                 catch (Exception ef)
                 {
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        onDQ?.Invoke(false);
+                    }));
                 }
             });
             task.Start();
@@ -170,9 +174,8 @@ namespace UsbConfig
             {
                 SetCultureLanguage();
 
-                // The text is used as a format string, so braces in the typed command are parsed
-                // as format items.
-                byte[] dataBytes = System.Text.Encoding.ASCII.GetBytes(string.Format(cmd));
+                // The text is sent as typed, so braces in the command are kept literally.
+                byte[] dataBytes = System.Text.Encoding.ASCII.GetBytes(cmd);
                 int c = 805306368;
                 if (_Device != null)
                 {
@@ -262,6 +265,8 @@ namespace UsbConfig
                 }
                 catch (Exception ef)
                 {
+                    LogHelper.WriteLog(LogFile.Error, ef.Message + ef.StackTrace);
+                    MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                 }
 
                 // Re-enabled after both success and failure, because exceptions are caught above.
@@ -347,6 +352,8 @@ namespace UsbConfig
             }
             catch (Exception ef)
             {
+                LogHelper.WriteLog(LogFile.Error, ef.Message + ef.StackTrace);
+                MessageBox.Show(ef.Message, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
             }
         }
 
@@ -410,8 +417,14 @@ namespace UsbConfig
                 // the mouse event has finished.
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Point p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
-                    CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    try
+                    {
+                        Point p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
+                        CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    }
+                    catch (Exception ex)
+                    {
+                    }
                 }));
             }
             catch (Exception ef)
@@ -426,12 +439,12 @@ namespace UsbConfig
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // On Yes, e.Cancel is left unset, so the close proceeds while DQ runs in the
-            // background. Its callback then ends the whole process whether or not the write
-            // succeeded.
+            // On Yes, the close is cancelled while DQ runs in the background. Its callback then
+            // ends the whole process whether or not the write succeeded.
             MessageBoxResult msgResult = MessageBox.Show(Properties.Resources.l_092, Properties.Resources.l_060, MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (msgResult == MessageBoxResult.Yes)
             {
+                e.Cancel = true;
                 DQ(p =>
                 {
                     e.Cancel = false;
