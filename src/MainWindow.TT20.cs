@@ -380,7 +380,6 @@ namespace UsbConfig
 
             task.Start();
 
-            IsSaving = false;
             return true;
         }
         /// <summary>
@@ -1048,7 +1047,6 @@ namespace UsbConfig
 
             task.Start();
 
-            IsReading = false;
             return true;
         }
     }
