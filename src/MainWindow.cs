@@ -104,9 +104,19 @@ namespace UsbConfig
                 {
 					// The handle is closed right after the read, so every call opens and closes
 					// the device again. Read fills the caller's array through ref.
-					bool flag = USBLibrary.USBManager.GetInstance().Read(inst_Usb, cmd, addr, ref bytes);
-                    USBLibrary.USBManager.GetInstance().Close(inst_Usb);
-                    return flag;
+					try
+					{
+						bool flag = USBLibrary.USBManager.GetInstance().Read(inst_Usb, cmd, addr, ref bytes);
+						return flag;
+					}
+					finally
+					{
+						foreach (var item in hUsbs)
+						{
+							if (item != null && !item.IsInvalid)
+								USBLibrary.USBManager.GetInstance().Close(item);
+						}
+					}
                 }
             }
             catch (Exception)
