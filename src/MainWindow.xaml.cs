@@ -111,20 +111,23 @@ namespace UsbConfig
                 };
             _Timer.Start();
 
-            if (this.IsFactory)
+            this.Loaded += (sender, e) =>
             {
-                // One brush is shared by the window, the toolbar and every toolbar button, so they
-                // all get the same background.
-                var color = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)(199), (byte)(237), (byte)(204)));
-                this.Background = color;
-                this.tbarMenu.Background = color;
-                this.btnRead.Background = color;
-                this.btnSave.Background = color;
-                this.btnInitialize.Background = color;
-                this.btnDFU.Background = color;
-                this.btnInfo.Background = color;
-                this.btnExit.Background = color;
-            }
+                if (this.IsFactory)
+                {
+                    // One brush is shared by the window, the toolbar and every toolbar button, so they
+                    // all get the same background.
+                    var color = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)(199), (byte)(237), (byte)(204)));
+                    this.Background = color;
+                    this.tbarMenu.Background = color;
+                    this.btnRead.Background = color;
+                    this.btnSave.Background = color;
+                    this.btnInitialize.Background = color;
+                    this.btnDFU.Background = color;
+                    this.btnInfo.Background = color;
+                    this.btnExit.Background = color;
+                }
+            };
 
             // 預設設定為TT19EX
             this.SetControls(DeviceType.TT19EX, null);
