@@ -50,6 +50,8 @@ namespace UsbConfig
 
         public bool IsRunning = false;
 
+        private readonly object runLock = new object();
+
         private USBWatcher usbWatcher = new USBWatcher();
         /// <summary>
         /// Starts 5 seconds in the past so the very first insertion after launch passes the
@@ -61,7 +63,7 @@ namespace UsbConfig
         {
             InitializeComponent();
 
-            Title = string.Format("TT18D 生产检测工具", GetVersion());
+            Title = string.Format("TT18D 生产检测工具 V{0}", GetVersion());
 
             //监测USB插入
             usbWatcher.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 3));
@@ -92,9 +94,13 @@ namespace UsbConfig
                     Title = "检测到新USB设备插入";
                 }));
 
-                if (!IsRunning)
+                lock (runLock)
                 {
-                    isStart = true;
+                    if (!IsRunning)
+                    {
+                        isStart = true;
+                        IsRunning = true;
+                    }
                 }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
@@ -896,17 +902,20 @@ namespace UsbConfig
         private void btnCheck_Click(object sender, RoutedEventArgs e)
         {
 
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                btnCheck.Content = "开始检测";
-            }
-            else
-            {
-                IsRunning = true;
-                btnCheck.Content = "正在检测...";
-                btnCheck.IsEnabled = false;
-                Test();
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    btnCheck.Content = "开始检测";
+                }
+                else
+                {
+                    IsRunning = true;
+                    btnCheck.Content = "正在检测...";
+                    btnCheck.IsEnabled = false;
+                    Test();
+                }
             }
         }
 
