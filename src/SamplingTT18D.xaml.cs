@@ -41,6 +41,11 @@ namespace UsbConfig
         public bool IsRunning = false;
 
         /// <summary>
+        /// 检测状态锁
+        /// </summary>
+        private readonly object runLock = new object();
+
+        /// <summary>
         /// USB事件监控
         /// </summary>
         USBWatcher usbWatcher = new USBWatcher();
@@ -59,7 +64,7 @@ namespace UsbConfig
             // Runs before the watcher is registered, so the named controls that the event handler
             // and Test reach through the dispatcher already exist when the first event arrives.
             InitializeComponent();
-            Title = string.Format("TT18D 生产检测工具", GetVersion());
+            Title = string.Format("TT18D 生产检测工具 V{0}", GetVersion());
 
             //USB事件监控
             usbWatcher.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 3));
@@ -98,9 +103,13 @@ namespace UsbConfig
 
                 // An insertion during a running check changes only the title; it neither restarts
                 // nor queues a check.
-                if (IsRunning == false)
+                lock (runLock)
                 {
-                    test = true;
+                    if (IsRunning == false)
+                    {
+                        test = true;
+                        IsRunning = true;
+                    }
                 }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
@@ -936,16 +945,27 @@ namespace UsbConfig
             // Clearing IsRunning while a check runs makes the pending Read return false, so the
             // current device step fails with its own message; a manual step already waiting for
             // the operator still needs an answer.
-            if (IsRunning)
+            bool start = false;
+            lock (runLock)
             {
-                IsRunning = false;
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                }
+                else
+                {
+                    IsRunning = true;
+                    start = true;
+                }
+            }
+            if (!start)
+            {
                 btnCheck.Content = "开始检测";
             }
             else
             {
                 // Same start sequence as an accepted USB insertion: flag first, then the disabled
                 // button, then Test, which may stop at once if an input is invalid.
-                IsRunning = true;
                 btnCheck.Content = "正在检测...";
                 btnCheck.IsEnabled = false;
                 Test();
