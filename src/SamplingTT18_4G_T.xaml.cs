@@ -23,7 +23,7 @@ namespace UsbConfig
         public SamplingTT18_4G_T()
         {
             InitializeComponent();
-            this.Title = string.Format("TT18-4G-T 生产检测工具", GetVersion());
+            this.Title = string.Format("TT18-4G-T 生产检测工具 V{0}", GetVersion());
 
 
             //创建USB监听
