@@ -23,7 +23,7 @@ namespace UsbConfig {
         public SamplingTT19()
         {
             InitializeComponent();
-            Title = string.Format("TT19 生产检测工具", GetVersion());
+            Title = string.Format("TT19 生产检测工具 V{0}", GetVersion());
             usbWatcher.AddUSBEventWatcher(USBEventHandler, USBEventHandler, TimeSpan.FromSeconds(3));
         }
 
@@ -273,6 +273,7 @@ namespace UsbConfig {
             double setting_t = 20;
             double setting_rh = 20;
             double setting_t1 = 20;
+            IMEI = string.Empty;
             try
             {
                 if (string.IsNullOrEmpty(txtTemp.Text.Trim()))
