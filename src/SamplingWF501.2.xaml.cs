@@ -32,7 +32,7 @@ namespace UsbConfig
         public SamplingWF501()
         {
             InitializeComponent();
-            Title = string.Format("WF501 生产检测工具", GetVersion());
+            Title = string.Format("WF501 生产检测工具 V{0}", GetVersion());
 
             usbWatcher.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 3));
         }
