@@ -76,7 +76,7 @@ namespace UsbConfig
         public SamplingWF501()
         {
             InitializeComponent();
-            this.Title = string.Format("WF501 生产检测工具", GetVersion());
+            this.Title = string.Format("WF501 生产检测工具 V{0}", GetVersion());
 
             // The same handler is registered for both arguments, so USBEventHandler tells
             // insertion from removal by the event's class name.
