@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Reflection;
 using System.Management;
+using System.Globalization;
 
 namespace UsbConfig
 {
@@ -549,8 +550,8 @@ namespace UsbConfig
                             // The pass band is ±5 degrees and ±10 humidity points around the
                             // operator's values. For example, with a setting of 25 and 40, a reply
                             // of "27.3C" and "48%" passes (2.3 and 8). A reply of "31C" fails (6).
-                            if(Math.Abs(Convert.ToDouble(readCmdPackage[2].Replace("C", "")) - setting_t) <= 5
-                                && Math.Abs(Convert.ToDouble(readCmdPackage[3].Replace("%", "")) - setting_rh) <= 10)
+                            if(Math.Abs(Convert.ToDouble(readCmdPackage[2].Replace("C", ""), CultureInfo.InvariantCulture) - setting_t) <= 5
+                                && Math.Abs(Convert.ToDouble(readCmdPackage[3].Replace("%", ""), CultureInfo.InvariantCulture) - setting_rh) <= 10)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -568,7 +569,7 @@ namespace UsbConfig
                                 }));
                             }
                         }
-                        else if(Math.Abs(Convert.ToDouble(readCmdPackage[2].Replace("C", "")) - setting_t) <= 5)
+                        else if(Math.Abs(Convert.ToDouble(readCmdPackage[2].Replace("C", ""), CultureInfo.InvariantCulture) - setting_t) <= 5)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -770,7 +771,7 @@ namespace UsbConfig
                         // The device value must be at or above the operator's setting. For
                         // example, with a setting of 40, a reading of 40 passes and 39 fails. A
                         // missing or non-numeric field is caught and fails the step.
-                        if(Convert.ToDouble(readCmdPackage[2]) >= setting_rssi)// 信号值符合要求
+                        if(Convert.ToDouble(readCmdPackage[2], CultureInfo.InvariantCulture) >= setting_rssi)// 信号值符合要求
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
