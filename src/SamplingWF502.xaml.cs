@@ -61,7 +61,7 @@ namespace UsbConfig
         public SamplingWF502()
         {
             InitializeComponent();
-            this.Title = string.Format("WF502 生产检测工具", GetVersion());
+            this.Title = string.Format("WF502 生产检测工具 V{0}", GetVersion());
 
             // The same handler is passed for both insertion and removal; it tells the two apart by
             // the WMI event class name.
