@@ -71,7 +71,7 @@ namespace UsbConfig
         {
             InitializeComponent();
 
-            this.Title = string.Format("TT19/TT18/WF 生产检测工具", GetVersion());
+            this.Title = string.Format("TT19/TT18/WF 生产检测工具 V{0}", GetVersion());
 
             // The same handler receives both creation and deletion events. The TimeSpan is the
             // polling interval handed to the watcher.
@@ -308,7 +308,7 @@ namespace UsbConfig
                 // makes minIndex greater than maxIndex, and the reply is rejected.
                 int maxIndex = cmd.IndexOf("#");
                 // Returns null, not an empty array, when there is no usable frame. Every caller
-                // checks for null before indexing, except GetDeviceType.
+                // checks for null before indexing.
                 if (minIndex == -1 || maxIndex == -1 || minIndex > maxIndex)
                 {
                     return null;
@@ -440,13 +440,18 @@ namespace UsbConfig
 
             // A 64-byte reply buffer, larger than the 50 bytes used for test steps.
             byte[] bytes = new byte[64];
-            // _DeviceType is only assigned inside this branch. When the read fails, it keeps the
-            // value from the previous unit and Test dispatches on that value.
+            // _DeviceType is reset here and only set to a model inside this branch. When the read
+            // fails, it stays Unknown and Test stops the run.
+            _DeviceType = DeviceType.Unknown;
             if (TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000911")), ref bytes))
             {
                 string[] package = GetCmdPackage(Encoding.ASCII.GetString(bytes, 0, bytes.Length));
-                // No null check is made on package here, unlike the other callers of
-                // GetCmdPackage. Field 1 is used as the hardware description.
+                // A reply without a frame or without field 1 leaves the type Unknown. Field 1 is
+                // used as the hardware description.
+                if (package == null || package.Length < 2)
+                {
+                    return;
+                }
                 hardware = package[1];
                 type = DeviceType.TT18;
 
@@ -518,6 +523,7 @@ namespace UsbConfig
         /// </summary>
         public void Test()
         {
+            IMEI = string.Empty;
             GetDeviceType();
 
             // Each model family has its own step list and its own command-address meanings. The
@@ -547,7 +553,7 @@ namespace UsbConfig
                 return;
             }
             // Unknown type. The empty message leaves the result label unchanged, and the run is
-            // only logged if an IMEI is already set. The button is re-enabled.
+            // not logged. The button is re-enabled.
             StopTest(false, "");
         }
 
@@ -1527,8 +1533,8 @@ namespace UsbConfig
         }
         /// <summary>
         /// TT18 and TT18_2G_S run: eleven steps with manual charge and power checks. Unlike
-        /// TestTT19, it does not allocate IsPasses or clear IMEI, so a log row is only written if
-        /// those still hold a complete earlier set.
+        /// TestTT19, it does not allocate IsPasses or read an IMEI, so no log row is written for
+        /// it.
         /// </summary>
         public void TestTT18()
         {
@@ -2720,7 +2726,7 @@ namespace UsbConfig
                     img_10.Source = new BitmapImage(new Uri(@"/Resources/Images/Waiting.png", UriKind.Relative));
                     img_10.Visibility = Visibility.Visible;
 
-                    lab_11.Content = "11、功耗";
+                    lab_11.Content = "11、WiFi";
                     img_11.Source = new BitmapImage(new Uri(@"/Resources/Images/Waiting.png", UriKind.Relative));
                     img_11.Visibility = Visibility.Visible;
 
@@ -3130,7 +3136,7 @@ namespace UsbConfig
                     img_11.Source = new BitmapImage(new Uri(@"/Resources/Images/Running.png", UriKind.Relative));
                 }));
 
-                // The step labelled "11、功耗" shows the WiFi result. No separate power check is made
+                // Row 11 shows the WiFi result. No separate power check is made
                 // in this routine.
                 if (Read(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000817")), ref ps))
                 {
@@ -3787,8 +3793,8 @@ namespace UsbConfig
             }
 
             // An IMEI is only obtained by the step before the 4G check, so runs that stop earlier,
-            // and runs on models that never read an IMEI, write no row unless an IMEI remains from
-            // before.
+            // and runs on models that never read an IMEI, write no row, since Test clears IMEI
+            // first.
             if (!string.IsNullOrWhiteSpace(IMEI))
             {
                 SaveLog(IMEI, IsPasses,status, errMsg);
