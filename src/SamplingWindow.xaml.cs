@@ -43,8 +43,9 @@ namespace UsbConfig
 
     /// <summary>
     /// Model picked by GetDeviceType from the first '_'-separated field of the hardware string;
-    /// Test and the sensor steps of TestTT19 branch on it. It is assigned only after a reply has
-    /// been framed, on the UI thread, just before Test reads it.
+    /// Test and the sensor steps of TestTT19 branch on it. It is reset to Unknown at the start of
+    /// each query and set to the model once a reply has been framed, on the UI thread, just before
+    /// Test reads it.
     /// </summary>
     private UsbConfig.Model.DeviceType _DeviceType;
 
@@ -75,7 +76,7 @@ namespace UsbConfig
     public SamplingWindow()
     {
       InitializeComponent();
-      this.Title = string.Format("TT19/TT18/WF 生产检测工具", GetVersion());
+      this.Title = string.Format("TT19/TT18/WF 生产检测工具 V{0}", GetVersion());
       // Registration comes after InitializeComponent because the first insertion event already
       // writes to labTip and btnCheck. The same handler serves both event kinds, and the
       // three-second TimeSpan is passed straight to USBWatcher.
@@ -451,14 +452,15 @@ namespace UsbConfig
       // One attempt only, with no retry loop: field 1 of the 64-byte reply is taken as the
       // hardware string, and its first '_'-separated field chooses the model shown in labHardware.
       UsbConfig.Model.DeviceType type = UsbConfig.Model.DeviceType.Unknown;
+      _DeviceType = type;
       byte[] bytes = new byte[64];
       if (TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000911")), ref bytes))
       {
         string[] cmds = GetCmdPackage(Encoding.ASCII.GetString(bytes, 0, bytes.Length));
         if (cmds == null || cmds.Length < 2)
         {
-          // If the reply cannot be framed or has fewer than two fields, the method returns without
-          // touching _DeviceType or the hardware label.
+          // If the reply cannot be framed or has fewer than two fields, the method returns leaving
+          // _DeviceType as Unknown and the hardware label untouched.
           return;
         }
         string hardware = cmds[1];
@@ -3667,7 +3669,13 @@ namespace UsbConfig
       {
         // A record is written only when an IMEI is known; SaveLog itself also requires IsPasses to
         // hold sixteen entries.
-        SaveLog(IMEI, IsPasses, status, errMsg);
+        try
+        {
+          SaveLog(IMEI, IsPasses, status, errMsg);
+        }
+        catch (Exception)
+        {
+        }
       }
       // Clearing IsRunning ends any Read or ReadIMEI loop still polling and lets the next
       // insertion or button press start a new run.
