@@ -1621,7 +1621,6 @@ namespace UsbConfig
             // The method returns true as soon as the task is queued; true means the read started,
             // not that it succeeded.
             t.Start();
-            IsReading = false;
             return true;
         }
 
@@ -1779,7 +1778,7 @@ namespace UsbConfig
                     //*CMD,015,1,gateway.example,54929#
                     if (config.Hardware.ToUpper().Contains("HTTP"))
                     {
-                        string strServer = string.Format("*{0},015,{1},{2},{3}#", Password, Regex.IsMatch(config.IP, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") == true ? 0 : 1, config.HttpUrl, config.Port);
+                        string strServer = string.Format("*{0},015,{1},{2},{3}#", Password, Regex.IsMatch(config.HttpUrl, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") == true ? 0 : 1, config.HttpUrl, config.Port);
                         bytes = System.Text.Encoding.ASCII.GetBytes(strServer);
                         if (!TM_WriteDeviceData(0xCE, 805306368, bytes))
                         {
@@ -1890,8 +1889,8 @@ namespace UsbConfig
                     }
 
                     //*CMD,050,0,-1.1,+2.2#
-                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString() : "+" + config.TemperatureCalibration.ToString();
-                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString() : "+" + config.HumidityCalibration.ToString();
+                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string strCalibration = string.Format("*{0},050,{1},{2},{3}#", Password, config.IsOpenCalibration == true ? 1 : 0, temperatureCalibration, humidityCalibration);
                     bytes = System.Text.Encoding.ASCII.GetBytes(strCalibration);
                     if (!TM_WriteDeviceData(0xCE, 805306368, bytes))
@@ -1927,7 +1926,7 @@ namespace UsbConfig
                     //读取设备配置信息，用于检查设备是否保存成功！
                     if (!GetDeviceConfig(new Action<DeviceConfig>((newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
 
                         IsSaving = false;
 
@@ -1971,7 +1970,6 @@ namespace UsbConfig
             // Returns true once the task is queued; the real outcome arrives through
             // onSetDeviceConfig.
             t.Start();
-            IsSaving = false;
             return true;
         }
         #endregion
@@ -3639,15 +3637,14 @@ namespace UsbConfig
         {
             // Sends the typed text as ASCII exactly as entered, with no password or framing added,
             // so the full frame must be typed, e.g. an asterisk, the password, ,018,15 and a
-            // closing #. The text passes through string.Format with no arguments, so a literal
-            // brace must be typed doubled.
+            // closing #.
             string strCMD = txtCMD.Text.Trim();
 
             btnSendCMD.IsEnabled = false;
 
             Task t = new Task(() =>
             {
-                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(string.Format(strCMD));
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(strCMD);
                 // Same address choice by device type as Clear records; with no device identified
                 // the default address is used.
                 int addr = 805306368;
