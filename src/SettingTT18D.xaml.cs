@@ -294,7 +294,7 @@ namespace UsbConfig
 
                 // The pattern limits the text to six digits. The numeric check then keeps the port
                 // within 0 to 65535.
-                if (!Regex.IsMatch(txtPort.Text.Trim(), @"^\d{0,6}$") || Convert.ToInt32(this.txtPort.Text.Trim()) < 0 || Convert.ToInt32(this.txtPort.Text.Trim()) > 65535)
+                if (!Regex.IsMatch(txtPort.Text.Trim(), @"^\d{1,6}$") || Convert.ToInt32(this.txtPort.Text.Trim()) < 0 || Convert.ToInt32(this.txtPort.Text.Trim()) > 65535)
                 {
                     MessageBox.Show(string.Format("Port is error！[0-" + ushort.MaxValue + "]", null), "Tips", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return null;
@@ -859,7 +859,6 @@ namespace UsbConfig
                     }));
                 }
             }).Start();
-            this.IsReading = false;
 
             return true;
         }
@@ -1094,7 +1093,6 @@ namespace UsbConfig
                 }
 
             }).Start();
-            this.IsSaving = false;
 
             return true;
         }
@@ -1590,7 +1588,7 @@ namespace UsbConfig
             new Task(() =>
             {
                 // The typed text is sent as ASCII, with no password or framing added.
-                byte[] readbuff = System.Text.Encoding.ASCII.GetBytes(string.Format(cmd));
+                byte[] readbuff = System.Text.Encoding.ASCII.GetBytes(cmd);
                 if (TM_WriteDeviceData(206, 0x30000000, readbuff))
                 {
                     MessageBox.Show("Successful", "Tips", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
