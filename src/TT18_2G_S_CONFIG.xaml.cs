@@ -578,7 +578,6 @@ namespace UsbConfig
 
             // True here means only that the read was started. The result, or null on failure,
             // reaches the caller later through onGetDeviceConfig.
-            IsReading = false;
             return true;
         }
 
@@ -1023,7 +1022,6 @@ namespace UsbConfig
 
             // True here means only that the save was started. Success or failure is reported later
             // through onSetDeviceConfig.
-            IsSaving = false;
             return true;
         }
 
