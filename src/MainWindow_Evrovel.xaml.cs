@@ -2442,10 +2442,6 @@ namespace UsbConfig
                 }
             }).Start();
 
-            // This line runs as soon as the task is queued, not when the read ends, so IsReading
-            // goes back to false while the read is still in flight. The in-task paths also set it
-            // to false when they finish.
-            IsReading = false;
             return true;
         }
 
@@ -2791,9 +2787,6 @@ namespace UsbConfig
                 }
             }).Start();
 
-            // Like GetDeviceConfig_TT19, this clears the flag right after the task is queued. The
-            // task's own completion and failure paths clear it again when the writes end.
-            IsSaving = false;
             return true;
         }
         #endregion

@@ -2288,7 +2288,6 @@ namespace UsbConfig
             // Returns true once the task is queued; the configuration arrives through
             // onGetDeviceConfig.
             t.Start();
-            IsReading = false;
             return true;
         }
 
@@ -2536,7 +2535,6 @@ namespace UsbConfig
                 }
             });
             t.Start();
-            IsSaving = false;
             return true;
         }
         #endregion
@@ -2894,7 +2892,6 @@ namespace UsbConfig
             });
             // Returns true once the task is queued.
             t.Start();
-            IsReading = false;
             return true;
         }
 
@@ -3180,7 +3177,6 @@ namespace UsbConfig
                 }
             });
             t.Start();
-            IsSaving = false;
             return true;
         }
         #endregion

@@ -1244,7 +1244,6 @@ namespace UsbConfig
                     }));
                 }
             }).Start();
-            IsReading = false;
             return true;
         }
 
@@ -1633,7 +1632,6 @@ namespace UsbConfig
                     }
                 }));
             }).Start();
-            IsSaving = false;
             return true;
         }
         #endregion

@@ -469,7 +469,6 @@ namespace UsbConfig
                     }));
                 }
             }).Start();
-            this.IsReading = false;
             return true;
         }
 
@@ -552,7 +551,6 @@ namespace UsbConfig
                     }));
                 }
             }).Start();
-            this.IsSaving = false;
             return true;
         }
 
