@@ -552,7 +552,7 @@ namespace UsbConfig
                         return;
                     }
 
-                    string addrstr = $"*{Password},015,{ (System.Text.RegularExpressions.Regex.IsMatch(config.IP, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") ? 0 : 1) },{(config.ProtocolType == 2 ? config.HttpUrl : config.IP)},{ config.Port}#";
+                    string addrstr = $"*{Password},015,{ (System.Text.RegularExpressions.Regex.IsMatch(config.ProtocolType == 2 ? config.HttpUrl : config.IP, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") ? 0 : 1) },{(config.ProtocolType == 2 ? config.HttpUrl : config.IP)},{ config.Port}#";
                     CmdByteArry = System.Text.Encoding.ASCII.GetBytes(addrstr);
                     if (!this.TM_WriteDeviceData(eUsbCmd.CMD_SetParam, 0x10000000, CmdByteArry))
                     {

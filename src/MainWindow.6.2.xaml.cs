@@ -206,13 +206,12 @@ namespace UsbConfig
 					// below branches on the same test.
 					if (config.Hardware.ToUpper().Contains("HTTP"))
 					{
-						// The first field is 0 when config.IP is a dotted IPv4 literal (each octet
-						// 0-255) and 1 otherwise. In this branch it is still taken from config.IP
-						// even though HttpUrl is sent.
+						// The first field is 0 when config.HttpUrl is a dotted IPv4 literal (each
+						// octet 0-255) and 1 otherwise.
 						string httpServerCmd = string.Format("*{0},015,{1},{2},{3}#", new object[]
 						{
 							this.Password,
-							Regex.IsMatch(config.IP, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") ? 0 : 1,
+							Regex.IsMatch(config.HttpUrl, "^((2[0-4]\\d|25[0-5]|[01]?\\d\\d?)\\.){3}(2[0-4]\\d|25[0-5]|[01]?\\d\\d?)$") ? 0 : 1,
 							config.HttpUrl,
 							config.Port
 						});

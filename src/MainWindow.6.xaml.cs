@@ -276,7 +276,7 @@ namespace UsbConfig
                             //Password：设置接口密码，汉字数字字母组合，最大6字长度。
                             //ServerAddress：http，https开头
                             //ServerPort：服务器端口
-                            str = string.Format("*{0},015,{1},{2},{3}#", this.Password, !Regex.IsMatch(config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 1 : 0, config.HttpUrl, config.Port);
+                            str = string.Format("*{0},015,{1},{2},{3}#", this.Password, !Regex.IsMatch(config.HttpUrl, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 1 : 0, config.HttpUrl, config.Port);
                             cmdBytes = Encoding.ASCII.GetBytes(str);
                             //等待接收
                             if (!this.TM_WriteDeviceData(0xFF & 0xCE, 0x30000000, cmdBytes))

@@ -203,10 +203,10 @@ namespace UsbConfig
                     if (config.Hardware.ToUpper().Contains("HTTP"))
                     {
                         var ipPattern = @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$";
-                        // The first value of command 015 is 0 when config.IP matches the IPv4
+                        // The first value of command 015 is 0 when config.HttpUrl matches the IPv4
                         // pattern and 1 otherwise. In this branch the address field that follows
                         // is HttpUrl.
-                        string http = $"*{Password},015,{(Regex.IsMatch(config.IP, ipPattern) ? 0 : 1)},{config.HttpUrl},{config.Port}#";
+                        string http = $"*{Password},015,{(Regex.IsMatch(config.HttpUrl, ipPattern) ? 0 : 1)},{config.HttpUrl},{config.Port}#";
                         baseSend = System.Text.Encoding.ASCII.GetBytes(http);
                         if (!TM_WriteDeviceData(ZoneUSB.RequestTypeOut, 0x30000000, baseSend))
                         {

@@ -2584,7 +2584,7 @@ namespace UsbConfig
                     int isDomain = Regex.IsMatch(config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1;
                     if (config.Hardware.ToUpper().Contains("HTTP"))
                     {
-                        string server = string.Format("*{0},015,{1},{2},{3}#", Password, isDomain, config.HttpUrl, config.Port);
+                        string server = string.Format("*{0},015,{1},{2},{3}#", Password, Regex.IsMatch(config.HttpUrl, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1, config.HttpUrl, config.Port);
                         bytes = Encoding.ASCII.GetBytes(server);
                         if (!TM_WriteDeviceData((byte)0xCE, addr, bytes))
                         {
