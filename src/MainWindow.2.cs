@@ -745,7 +745,7 @@ namespace UsbConfig
                     // at once.
                     if (!GetDeviceConfig((newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         IsSaving = false;
                         Dispatcher.BeginInvoke(new Action(() =>
                         {

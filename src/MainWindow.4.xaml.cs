@@ -630,13 +630,12 @@ namespace UsbConfig
                     }
                     #endregion
 
-                    // After the last write the device is read back through GetDeviceConfig.
-                    // Whatever configuration that callback receives, the save is then reported as
-                    // successful. Only a false return, meaning the read could not be started,
-                    // reports failure here.
+                    // After the last write the device is read back through GetDeviceConfig. The
+                    // save is reported as successful when that callback receives a config, and as
+                    // failed for null or when the read could not be started.
                     if (!this.GetDeviceConfig(new Action<Model.DeviceConfig>(newconfig =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         IsSaving = false;
                         this.Dispatcher.BeginInvoke(new Action(() => { if (onSetDeviceConfig != null) onSetDeviceConfig(isSucceed); }));
                     })))

@@ -473,13 +473,12 @@ namespace UsbConfig
 						}), new object[0]);
 						return;
 					}
-					// After all writes succeed, the settings are read back. isSucceed is always
-					// true in that callback, so a successful save means only that every write and
-					// the read start went through; the read-back values are not compared with
+					// After all writes succeed, the settings are read back. isSucceed is true when
+					// that read returns a config; the read-back values are not compared with
 					// config.
 					if (!this.GetDeviceConfig(delegate(DeviceConfig newconfig)
 					{
-						bool isSucceed = true;
+						bool isSucceed = newconfig != null;
 						this.IsSaving = false;
 						this.Dispatcher.BeginInvoke(new Action(delegate()
 						{

@@ -617,10 +617,9 @@ namespace UsbConfig
                         //执行GPS定位时间成功
                         if (GetDeviceConfig((newconfig) =>
                         {
-                            // Success here only means the read-back completed. newconfig is not
-                            // compared with what was written, and this callback reports true
-                            // whatever it holds.
-                            bool isSucceed = true;
+                            // Success here means the read-back returned a config. newconfig is not
+                            // compared with what was written.
+                            bool isSucceed = newconfig != null;
 
                             // IsSaving is cleared only when the read-back answers, so the flag
                             // spans the whole write-and-read cycle.

@@ -342,10 +342,9 @@ namespace UsbConfig
                     //发送完成
                     if (!GetDeviceConfig((newconfig) =>
                     {
-                        // The read-back callback ignores the config it receives. It always reports
-                        // true once GetDeviceConfig delivers, clearing IsSaving before queuing the
-                        // result.
-                        bool isSucceed = true;
+                        // The read-back callback reports true when it receives a config and false
+                        // for null, clearing IsSaving before queuing the result.
+                        bool isSucceed = newconfig != null;
                         IsSaving = false;
                         Dispatcher.BeginInvoke(new Action(() =>
                         {

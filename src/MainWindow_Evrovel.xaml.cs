@@ -2773,7 +2773,7 @@ namespace UsbConfig
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (onSetDeviceConfig != null)
-                                onSetDeviceConfig(true);
+                                onSetDeviceConfig(newconfig != null);
                         }));
                     }))
                     {

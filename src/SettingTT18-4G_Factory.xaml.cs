@@ -2493,7 +2493,7 @@ namespace UsbConfig
                     //读取设备配置信息，用于检查设备是否保存成功！
                     if (!GetDeviceConfig(new Action<DeviceConfig>((newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
 
                         IsSaving = false;
 
@@ -3135,7 +3135,7 @@ namespace UsbConfig
                     //读取设备配置信息，用于检查设备是否保存成功！
                     if (!GetDeviceConfig(new Action<DeviceConfig>((newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
 
                         IsSaving = false;
 

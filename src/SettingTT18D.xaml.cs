@@ -1051,11 +1051,11 @@ namespace UsbConfig
 
        
 
-                    // The read-back ends the save. It reports true once the re-read finishes,
-                    // whatever configuration that read returns.
+                    // The read-back ends the save. It reports true once the re-read returns a
+                    // configuration, and false for null.
                     Action<DeviceConfig> action = (DeviceConfig newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         this.IsSaving = false;
 
                         this.Dispatcher.BeginInvoke(new Action(() =>

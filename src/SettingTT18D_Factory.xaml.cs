@@ -1573,10 +1573,10 @@ namespace UsbConfig
 
                     // Verification reads the whole config back. Only the first temperature alarm
                     // is compared; other groups are trusted once their write succeeds. A null
-                    // read-back still counts as success.
+                    // read-back counts as failure.
                     if (GetDeviceConfig(new Action<DeviceConfig>((newconfig) =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         if (newconfig != null && newconfig.TemperatureAlarmList0 != null && newconfig.TemperatureAlarmList0.Count > 0)
                         {
                             AlarmSetting newAlarm = newconfig.TemperatureAlarmList0[0];

@@ -514,7 +514,7 @@ namespace UsbConfig
                     // flag before btnSave_Click's callback reaches this point.
                     if (!this.GetDeviceConfig(newconfig =>
                     {
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
 
                         this.IsSaving = false;
                         this.Dispatcher.BeginInvoke(new Action(() =>

@@ -972,7 +972,7 @@ namespace UsbConfig
                     {
                         // The read-back callback posts its report through the Dispatcher, so
                         // onSetDeviceConfig always runs on the UI thread.
-                        bool isSucceed = true;
+                        bool isSucceed = newconfig != null;
                         IsSaving = false;
                         this.Dispatcher.BeginInvoke((Action)(() =>
                         {
