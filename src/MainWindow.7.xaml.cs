@@ -337,7 +337,7 @@ namespace UsbConfig
 
         /// <summary>
         /// Sends "#DQ" on a background task and passes the write result to onDQ on the UI thread.
-        /// If anything throws, the exception is dropped and onDQ is not called.
+        /// If anything throws, onDQ gets false.
         /// </summary>
         private void DQ(Action<bool> onDQ)
         {
@@ -379,6 +379,10 @@ namespace UsbConfig
                 }
                 catch (Exception)
                 {
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        onDQ?.Invoke(false);
+                    }));
                 }
             });
             dq.Start();
@@ -445,9 +449,8 @@ namespace UsbConfig
             Task pdf = new Task(() =>
             {
                 this.SetCultureLanguage();
-                // The text passes through string.Format with no arguments before ASCII encoding;
-                // characters outside ASCII become '?'.
-                byte[] c = Encoding.ASCII.GetBytes(string.Format(cmd));
+                // The text is sent as typed; characters outside ASCII become '?'.
+                byte[] c = Encoding.ASCII.GetBytes(cmd);
                 int cmdId = 0x30000000;
 
                 if (_Device != null)
@@ -546,9 +549,10 @@ namespace UsbConfig
                         MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                     }
                 }
-                catch (Exception)
+                catch (Exception ef)
                 {
-
+                    LogHelper.WriteLog(LogFile.Error, ef.Message + ef.StackTrace);
+                    MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                 }
 
                 // Runs after both the success path and a caught exception, so the button is always
@@ -645,8 +649,10 @@ namespace UsbConfig
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ef)
             {
+                LogHelper.WriteLog(LogFile.Error, ef.Message + ef.StackTrace);
+                MessageBox.Show(ef.Message, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
             }
         }
 
@@ -712,11 +718,17 @@ namespace UsbConfig
             try
             {
                 // The copy is queued on the Dispatcher instead of running inside the mouse
-                // handler; the surrounding try covers only the queuing.
+                // handler, with its own try, since the surrounding one covers only the queuing.
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    var p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
-                    CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    try
+                    {
+                        var p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
+                        CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }));
             }
             catch (Exception)

@@ -3163,6 +3163,11 @@ namespace UsbConfig
                 }
                 catch (Exception e)
                 {
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (onDQ != null)
+                            onDQ(false);
+                    }));
                 }
             }).Start();
         }
@@ -3220,7 +3225,7 @@ namespace UsbConfig
             {
                 SetCultureLanguage();
 
-                byte[] bytes = Encoding.ASCII.GetBytes(string.Format(cmd));
+                byte[] bytes = Encoding.ASCII.GetBytes(cmd);
                 int addr = 0x30000000;
                 if (_Device != null)
                 {
@@ -3287,7 +3292,7 @@ namespace UsbConfig
                         string str = "*CMD,";
                         string[] cmds = GetCmdPackage(Encoding.ASCII.GetString(bytes, 0, bytes.Length));
                         // GetCmdPackage returns null for a reply without both markers. The foreach
-                        // then throws, and the empty catch swallows it, so nothing is shown.
+                        // then throws, and the catch shows the failure message.
                         foreach (string c in cmds)
                         {
                             str += c.ToString() + ",";
@@ -3310,7 +3315,8 @@ namespace UsbConfig
                 }
                 catch (Exception ex)
                 {
-
+                    LogHelper.WriteLog(LogFile.Error, ex.Message + ex.StackTrace);
+                    MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                 }
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -3364,7 +3370,8 @@ namespace UsbConfig
             }
             catch (Exception ex)
             {
-
+                LogHelper.WriteLog(LogFile.Error, ex.Message + ex.StackTrace);
+                MessageBox.Show(ex.Message, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
             }
         }
 
@@ -3422,8 +3429,14 @@ namespace UsbConfig
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Point p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
-                    CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    try
+                    {
+                        Point p = imgCopyID.TransformToAncestor(this).Transform(new Point(0, 0));
+                        CopyToClipboard(txtID.Text.ToString(), p.X, p.Y);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }));
             }
             catch (Exception es)

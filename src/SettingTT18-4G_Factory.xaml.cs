@@ -3587,7 +3587,7 @@ namespace UsbConfig
         {
             // Sends the raw text #DQ, with no password or command number, to the address chosen by
             // device type, and hands whether the write was accepted to onDQ on the UI thread. If
-            // anything inside the task throws, the catch swallows it and onDQ is not called.
+            // anything inside the task throws, onDQ gets false.
             Task t = new Task(() =>
             {
                 try
@@ -3619,7 +3619,15 @@ namespace UsbConfig
                     }));
                 }
                 catch (Exception)
-                { }
+                {
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (onDQ != null)
+                        {
+                            onDQ(false);
+                        }
+                    }));
+                }
             });
             t.Start();
         }

@@ -738,7 +738,7 @@ namespace UsbConfig
             new Task(() =>
             {
                 this.SetCultureLanguage();
-                byte[] temp = Encoding.ASCII.GetBytes(string.Format(cmd));
+                byte[] temp = Encoding.ASCII.GetBytes(cmd);
 
                 int memaddr = 268435456;
 
@@ -778,8 +778,8 @@ namespace UsbConfig
                     {
                         string readcmd = "*CMD,";
                         var packages = this.GetCmdPackage(Encoding.ASCII.GetString(bufferin, 0, bufferin.Length));
-                        // A reply without a frame gives null and throws here. The catch means
-                        // nothing is shown, and the button is still re-enabled below.
+                        // A reply without a frame gives null and throws here. The catch shows the
+                        // failure message, and the button is still re-enabled below.
                         foreach (var buff in packages)
                         {
                             readcmd += buff.ToString() + ",";
@@ -799,8 +799,10 @@ namespace UsbConfig
                         MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogHelper.WriteLog(LogFile.Error, ex.Message + ex.StackTrace);
+                    MessageBox.Show(Properties.Resources.l_091, Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
                 }
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -841,7 +843,7 @@ namespace UsbConfig
         }
 
         /// <summary>
-        /// If the write throws, onDQ never runs, so the exit in Window_Closing does not happen.
+        /// If the write throws, onDQ gets false, so Window_Closing still exits.
         /// </summary>
         private void DQ(Action<bool> onDQ)
         {
@@ -873,6 +875,13 @@ namespace UsbConfig
                 }
                 catch (Exception)
                 {
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (onDQ != null)
+                        {
+                            onDQ(false);
+                        }
+                    }));
                 }
             }).Start();
         }
