@@ -93,7 +93,7 @@ namespace UsbConfig
             InitializeComponent();
 
             // The title keeps this fixed text until the first USB event replaces it.
-            Title = string.Format("TT19 生产检测工具", GetVersion());
+            Title = string.Format("TT19 生产检测工具 V{0}", GetVersion());
 
             usbWatcher = new USBWatcher();
 
@@ -1259,7 +1259,13 @@ namespace UsbConfig
             }
             if (!string.IsNullOrWhiteSpace(IMEI))
             {
-                SaveLog(IMEI, IsPasses, status, errMsg);
+                try
+                {
+                    SaveLog(IMEI, IsPasses, status, errMsg);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             IsRunning = false;

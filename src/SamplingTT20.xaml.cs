@@ -33,7 +33,7 @@ public partial class SamplingTT20 : Window
 	public SamplingTT20()
 	{
 		InitializeComponent();
-		Title = string.Format("TT20 生产检测工具", GetVersion());
+		Title = string.Format("TT20 生产检测工具 V{0}", GetVersion());
 		usbWatcher.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 3));
 	}
 
@@ -1033,7 +1033,13 @@ public partial class SamplingTT20 : Window
 		// The log is written before IsRunning is cleared and the button re-enabled.
 		if (!string.IsNullOrWhiteSpace(IMEI))
 		{
-			SaveLog(IMEI, IsPasses, status, errMsg);
+			try
+			{
+				SaveLog(IMEI, IsPasses, status, errMsg);
+			}
+			catch (Exception)
+			{
+			}
 		}
 		IsRunning = false;
 		base.Dispatcher.BeginInvoke((Action)delegate
