@@ -2472,8 +2472,8 @@ namespace UsbConfig
                     }
 
                     //*CMD,050,0,-1.1,+2.2#
-                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString() : "+" + config.TemperatureCalibration.ToString();
-                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString() : "+" + config.HumidityCalibration.ToString();
+                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string strCalibration = string.Format("*{0},050,{1},{2},{3}#", Password, config.IsOpenCalibration == true ? 1 : 0, temperatureCalibration, humidityCalibration);
                     bytes = System.Text.Encoding.ASCII.GetBytes(strCalibration);
                     if (!TM_WriteDeviceData(0xCE, (1024 * 4 * 1024 * 64) + 4096 * 0, bytes))
@@ -3098,8 +3098,8 @@ namespace UsbConfig
                     }
 
                     //*CMD,050,0,-1.1,+2.2#
-                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString() : "+" + config.TemperatureCalibration.ToString();
-                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString() : "+" + config.HumidityCalibration.ToString();
+                    string temperatureCalibration = config.TemperatureCalibration < 0 ? config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidityCalibration = config.HumidityCalibration < 0 ? config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string strCalibration = string.Format("*{0},050,{1},{2},{3}#", Password, config.IsOpenCalibration == true ? 1 : 0, temperatureCalibration, humidityCalibration);
                     bytes = System.Text.Encoding.ASCII.GetBytes(strCalibration);
                     if (!TM_WriteDeviceData(0xCE, (1024 * 4 * 1024 * 64) + 4096 * 0, bytes))

@@ -1018,8 +1018,8 @@ namespace UsbConfig
                     }
                     // A positive value gets an explicit sign, so 1.5 is sent as "+1.5", -2 as "-2"
                     // and 0 as "0". The reader strips "+", "C" and "%" before parsing.
-                    string Temperature = config.TemperatureCalibration > 0 ? "+" + config.TemperatureCalibration : config.TemperatureCalibration.ToString();
-                    string Humidity = config.HumidityCalibration > 0 ? "+" + config.HumidityCalibration : config.HumidityCalibration.ToString();
+                    string Temperature = config.TemperatureCalibration > 0 ? "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string Humidity = config.HumidityCalibration > 0 ? "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     cmd = string.Format("*{0},050,{1},{2},{3}#", Password, config.IsOpenCalibration ? 1 : 0, Temperature, Humidity);
                     readbuff = System.Text.Encoding.ASCII.GetBytes(cmd);
                     if (!TM_WriteDeviceData(206, 0x30000000, readbuff))

@@ -1487,7 +1487,7 @@ namespace UsbConfig
                     }
 
                     // Calibration
-                    bytes = Encoding.Default.GetBytes(string.Format("*{0},050,{1},{2},{3}#", this.Password, (config.IsOpenCalibration ? 1 : 0), config.TemperatureCalibration, config.HumidityCalibration));
+                    bytes = Encoding.Default.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "*{0},050,{1},{2},{3}#", this.Password, (config.IsOpenCalibration ? 1 : 0), config.TemperatureCalibration, config.HumidityCalibration));
                     if (TM_WriteDeviceData(0xCE, 0x30000000, bytes) == false)
                     {
 
