@@ -276,9 +276,8 @@ namespace UsbConfig
                         return null;
                     }
                     // The port text must be at most six digits and then fall within 1 to 65535.
-                    // For example, "0" and "70000" show the warning. Empty text matches the
-                    // pattern but throws in Convert.ToInt32, which ends in the outer catch.
-                    if (!(Regex.IsMatch(txtPort.Text.Trim(), @"^\d{0,6}$")
+                    // For example, "0", "70000" and empty text show the warning.
+                    if (!(Regex.IsMatch(txtPort.Text.Trim(), @"^\d{1,6}$")
                         && Convert.ToInt32(txtPort.Text.Trim()) >= 1 && Convert.ToInt32(txtPort.Text.Trim()) <= 65535))
                     {
                         _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -299,7 +298,7 @@ namespace UsbConfig
                         _ = MessageBox.Show(string.Format("Http url length needs to be less than {0}", networkServerLength), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
-                    if (!(Regex.IsMatch(txtHttpPort.Text.Trim(), @"^\d{0,6}$")
+                    if (!(Regex.IsMatch(txtHttpPort.Text.Trim(), @"^\d{1,6}$")
                         && Convert.ToInt32(txtHttpPort.Text.Trim()) >= 1 && Convert.ToInt32(txtHttpPort.Text.Trim()) <= 65535))
                     {
                         _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -320,7 +319,7 @@ namespace UsbConfig
                         _ = MessageBox.Show(string.Format(Properties.Resources.l_073 + " {0}", networkServerLength), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
-                    if (!(Regex.IsMatch(txtMqttPort.Text.Trim(), @"^\d{0,6}$")
+                    if (!(Regex.IsMatch(txtMqttPort.Text.Trim(), @"^\d{1,6}$")
                         && Convert.ToInt32(txtMqttPort.Text.Trim()) >= 1 && Convert.ToInt32(txtMqttPort.Text.Trim()) <= 65535))
                     {
                         _ = MessageBox.Show(string.Format(Properties.Resources.l_074 + "[1-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -965,7 +965,7 @@ namespace UsbConfig
 
 
                     //1-65535
-                    if (!Regex.IsMatch(txtPort.Text.Trim(), @"^\d{0,6}$") ||
+                    if (!Regex.IsMatch(txtPort.Text.Trim(), @"^\d{1,6}$") ||
                         Convert.ToInt32(txtPort.Text.Trim()) < 1 ||
                         Convert.ToInt32(txtPort.Text.Trim()) > 65535)
                     {
@@ -986,7 +986,7 @@ namespace UsbConfig
                     }
 
                     //1-65535
-                    if (!Regex.IsMatch(txtHttpPort.Text.Trim(), @"^\d{0,6}$") ||
+                    if (!Regex.IsMatch(txtHttpPort.Text.Trim(), @"^\d{1,6}$") ||
                         Convert.ToInt32(txtHttpPort.Text.Trim()) < 1 ||
                         Convert.ToInt32(txtHttpPort.Text.Trim()) > 65535)
                     {
@@ -1007,7 +1007,7 @@ namespace UsbConfig
 
 
                     //1-65535
-                    if (!Regex.IsMatch(txtMqttPort.Text.Trim(), @"^\d{0,6}$") ||
+                    if (!Regex.IsMatch(txtMqttPort.Text.Trim(), @"^\d{1,6}$") ||
                         Convert.ToInt32(txtMqttPort.Text.Trim()) < 1 ||
                         Convert.ToInt32(txtMqttPort.Text.Trim()) > 65535)
                     {

@@ -599,7 +599,7 @@ namespace UsbConfig
                     }
 
                     //检查Port的值
-                    if ((Regex.IsMatch(txtPort.Text.Trim(), "^\\d{0,6}$") == false) || (Convert.ToInt32(txtPort.Text.Trim()) < 0) || (Convert.ToInt32(txtPort.Text.Trim()) > 65535))
+                    if ((Regex.IsMatch(txtPort.Text.Trim(), "^\\d{1,6}$") == false) || (Convert.ToInt32(txtPort.Text.Trim()) < 0) || (Convert.ToInt32(txtPort.Text.Trim()) > 65535))
                     {
                         Message.Show(string.Format(Properties.Resources.l_074 + "[0-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return null;
@@ -610,7 +610,7 @@ namespace UsbConfig
                 if (gHttp.Visibility == Visibility.Visible)
                 {
                     // Same port rule as the TCP group, applied to the HTTP port box.
-                    if ((Regex.IsMatch(txtHttpPort.Text.Trim(), "^\\d{0,6}$") == false) || (Convert.ToInt32(txtHttpPort.Text.Trim()) < 0) || (Convert.ToInt32(txtHttpPort.Text.Trim()) > 65535))
+                    if ((Regex.IsMatch(txtHttpPort.Text.Trim(), "^\\d{1,6}$") == false) || (Convert.ToInt32(txtHttpPort.Text.Trim()) < 0) || (Convert.ToInt32(txtHttpPort.Text.Trim()) > 65535))
                     {
                         Message.Show(string.Format(Properties.Resources.l_074 + "[0-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return null;
@@ -628,7 +628,7 @@ namespace UsbConfig
                         return null;
                     }
                     //检查Port的值
-                    if ((Regex.IsMatch(txtMqttPort.Text.Trim(), "^\\d{0,6}$") == false) || (Convert.ToInt32(txtMqttPort.Text.Trim()) < 0) || (Convert.ToInt32(txtMqttPort.Text.Trim()) > 65535))
+                    if ((Regex.IsMatch(txtMqttPort.Text.Trim(), "^\\d{1,6}$") == false) || (Convert.ToInt32(txtMqttPort.Text.Trim()) < 0) || (Convert.ToInt32(txtMqttPort.Text.Trim()) > 65535))
                     {
                         Message.Show(string.Format(Properties.Resources.l_074 + "[0-" + 65535.ToString() + "]"), Properties.Resources.l_060, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return null;

@@ -359,7 +359,7 @@ namespace UsbConfig
                 }
 
                 // Port
-                if (System.Text.RegularExpressions.Regex.IsMatch(txtPort.Text.Trim(), "^\\d{0,6}$") == false || Convert.ToInt32(txtPort.Text.Trim()) < 0 || Convert.ToInt32(txtPort.Text.Trim()) > 65535)
+                if (System.Text.RegularExpressions.Regex.IsMatch(txtPort.Text.Trim(), "^\\d{1,6}$") == false || Convert.ToInt32(txtPort.Text.Trim()) < 0 || Convert.ToInt32(txtPort.Text.Trim()) > 65535)
                 {
                     System.Windows.MessageBox.Show(string.Format("Port is error！[0-" + 65535 + "]"), "Tips", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return null;
