@@ -202,9 +202,19 @@ namespace UsbConfig
                 }
                 if (inst_Usb != null && !inst_Usb.IsInvalid)
                 {
-                    bool flag = USBLibrary.USBManager.GetInstance().Read(inst_Usb, cmd, addr, ref bytes);
-                    USBLibrary.USBManager.GetInstance().Close(inst_Usb);
-                    return flag;
+                    try
+                    {
+                        bool flag = USBLibrary.USBManager.GetInstance().Read(inst_Usb, cmd, addr, ref bytes);
+                        return flag;
+                    }
+                    finally
+                    {
+                        foreach (var item in hUsbs)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBLibrary.USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception)
@@ -280,9 +290,19 @@ namespace UsbConfig
                 {
                     // The result of Write is returned as it stands. Close runs before the return,
                     // so the next transfer must scan again.
-                    bool flag = USBLibrary.USBManager.GetInstance().Write(inst_Usb, cmd, addr, bytes);
-                    USBLibrary.USBManager.GetInstance().Close(inst_Usb);
-                    return flag;
+                    try
+                    {
+                        bool flag = USBLibrary.USBManager.GetInstance().Write(inst_Usb, cmd, addr, bytes);
+                        return flag;
+                    }
+                    finally
+                    {
+                        foreach (var item in hUsbs)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBLibrary.USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception)
@@ -364,9 +384,19 @@ namespace UsbConfig
                 }
                 if (inst_Usb != null && !inst_Usb.IsInvalid)
                 {
-                    bool flag = USBLibrary.USBManager.GetInstance().Write(inst_Usb, cmd, addr, bytes);
-                    USBLibrary.USBManager.GetInstance().Close(inst_Usb);
-                    return flag;
+                    try
+                    {
+                        bool flag = USBLibrary.USBManager.GetInstance().Write(inst_Usb, cmd, addr, bytes);
+                        return flag;
+                    }
+                    finally
+                    {
+                        foreach (var item in hUsbs)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBLibrary.USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception)

@@ -1526,11 +1526,20 @@ namespace UsbConfig
 
                 if (handle != null && !handle.IsInvalid)
                 {
-                    bool result = USBManager.GetInstance().Read(handle, cmd, addr, ref bytes);
+                    try
+                    {
+                        bool result = USBManager.GetInstance().Read(handle, cmd, addr, ref bytes);
 
-                    USBManager.GetInstance().Close(handle);
-
-                    return result;
+                        return result;
+                    }
+                    finally
+                    {
+                        foreach (var item in usbHandles)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -1561,11 +1570,20 @@ namespace UsbConfig
 
                 if (handle != null && !handle.IsInvalid)
                 {
-                    bool result = USBManager.GetInstance().Read(handle, cmd, addr, ref bytes);
+                    try
+                    {
+                        bool result = USBManager.GetInstance().Read(handle, cmd, addr, ref bytes);
 
-                    USBManager.GetInstance().Close(handle);
-
-                    return result;
+                        return result;
+                    }
+                    finally
+                    {
+                        foreach (var item in usbHandles)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -1591,11 +1609,20 @@ namespace UsbConfig
                 }
                 if (handle != null && !handle.IsInvalid)
                 {
-                    bool result = USBManager.GetInstance().Write(handle, cmd, addr, bytes);
+                    try
+                    {
+                        bool result = USBManager.GetInstance().Write(handle, cmd, addr, bytes);
 
-                    USBManager.GetInstance().Close(handle);
-
-                    return result;
+                        return result;
+                    }
+                    finally
+                    {
+                        foreach (var item in usbHandles)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -1626,11 +1653,20 @@ namespace UsbConfig
                 }
                 if (handle != null && !handle.IsInvalid)
                 {
-                    bool result = USBManager.GetInstance().Write(handle, cmd, addr, bytes);
+                    try
+                    {
+                        bool result = USBManager.GetInstance().Write(handle, cmd, addr, bytes);
 
-                    USBManager.GetInstance().Close(handle);
-
-                    return result;
+                        return result;
+                    }
+                    finally
+                    {
+                        foreach (var item in usbHandles)
+                        {
+                            if (item != null && !item.IsInvalid)
+                                USBManager.GetInstance().Close(item);
+                        }
+                    }
                 }
             }
             catch (Exception e)
