@@ -59,19 +59,22 @@ namespace UsbConfig
             };
             _Timer.Start();
 
-            if (IsFactory)
+            this.Loaded += (sender, e) =>
             {
-                SolidColorBrush stb = new SolidColorBrush(Color.FromArgb(255, 199, 237, 204));
-                this.Background = stb;
-                tbarMenu.Background = stb;
+                if (IsFactory)
+                {
+                    SolidColorBrush stb = new SolidColorBrush(Color.FromArgb(255, 199, 237, 204));
+                    this.Background = stb;
+                    tbarMenu.Background = stb;
 
-                btnRead.Background = stb;
-                btnSave.Background = stb;
-                btnInitialize.Background = stb;
-                btnDFU.Background = stb;
-                btnInfo.Background = stb;
-                btnExit.Background = stb;
-            }
+                    btnRead.Background = stb;
+                    btnSave.Background = stb;
+                    btnInitialize.Background = stb;
+                    btnDFU.Background = stb;
+                    btnInfo.Background = stb;
+                    btnExit.Background = stb;
+                }
+            };
 
             SetControls(DeviceType.TT19EX);
             InitConfigFile();
