@@ -26,7 +26,8 @@ namespace UsbConfig
         /// Two modes: a template load (isLoadingTemplate true) skips the read-only identity fields
         /// and always goes on to the shared settings, while a device load shows them and may stop
         /// after the clock. Any exception thrown while filling ends the method where it occurs,
-        /// leaving earlier controls already updated and _DeviceConfig unchanged.
+        /// leaving earlier controls already updated and _DeviceConfig unchanged, and shows its
+        /// message.
         /// </summary>
         public void ShowConfig(DeviceConfig config, bool isLoadingTemplate = false)
         {
@@ -467,8 +468,9 @@ namespace UsbConfig
                 // section was filled without an exception.
                 this._DeviceConfig = config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
     }

@@ -746,7 +746,7 @@ namespace UsbConfig
             }
             catch (Exception e)
             {
-
+                MessageBox.Show(e.Message);
             }
         }
         

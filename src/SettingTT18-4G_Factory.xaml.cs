@@ -542,7 +542,10 @@ namespace UsbConfig
                 // anywhere skips this line and leaves the previous _DeviceConfig in place.
                 _DeviceConfig = config;
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>

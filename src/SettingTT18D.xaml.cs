@@ -273,8 +273,9 @@ namespace UsbConfig
 
                 this._DeviceConfig = config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 

@@ -329,9 +329,9 @@ namespace UsbConfig
                 this.cbbRebootTime.SelectedIndex = config.RebootTime;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message);
             }
         }
 

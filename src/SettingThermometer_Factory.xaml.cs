@@ -131,8 +131,9 @@ namespace UsbConfig
 
                 this._DeviceConfig = config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
