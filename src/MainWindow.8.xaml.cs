@@ -554,7 +554,7 @@ namespace UsbConfig
                             // Suffix letters are removed before converting, so "45%" becomes 45.
                             // With humidity set to 20, that reading is 25 away and fails even when
                             // temperature and CO2 pass.
-                            if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmdPackage[3].Replace("%", "")) - setting_rh) <= 10 && Math.Abs(Convert.ToDouble(cmdPackage[4].Replace("%", "")) - setting_co2) <= 0.5)
+                            if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmdPackage[3].Replace("%", "").ToDouble() - setting_rh) <= 10 && Math.Abs(cmdPackage[4].Replace("%", "").ToDouble() - setting_co2) <= 0.5)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -575,7 +575,7 @@ namespace UsbConfig
                             // Exactly four fields: the reply carries temperature and humidity
                             // only, so CO2 is not checked.
                             sensorValue = "温度：" + cmdPackage[2] + " 湿度：" + cmdPackage[3];
-                            if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmdPackage[3].Replace("%", "")) - setting_rh) <= 10)
+                            if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmdPackage[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -597,7 +597,7 @@ namespace UsbConfig
                             // just two fields throws here on the missing field and is caught as a
                             // failure.
                             sensorValue = "温度：" + cmdPackage[2];
-                            if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5)
+                            if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -788,7 +788,7 @@ namespace UsbConfig
                     try
                     {
                         //检测返回是否正常
-                        if (Convert.ToDouble(cmdPackage[2]) >= setting_rssi)
+                        if (cmdPackage[2].ToDouble() >= setting_rssi)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {

@@ -610,7 +610,7 @@ namespace UsbConfig
                         // Passes when the third reply field, with any C characters removed, lies
                         // within 5 degrees of the room value either way; with 20 entered, "23.5C"
                         // passes (3.5) and "26C" fails (6).
-                        if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5)
+                        if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5)
                         {
                             Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -756,7 +756,7 @@ namespace UsbConfig
                     {
                         // Passes when the third reply field is at least the entered threshold;
                         // with 40 entered, 45 passes, 40 passes and 38 fails.
-                        if (Convert.ToDouble(cmdPackage[2]) >= setting_rssi)
+                        if (cmdPackage[2].ToDouble() >= setting_rssi)
                         {
                             Dispatcher.BeginInvoke(new Action(() =>
                             {

@@ -665,7 +665,7 @@ namespace UsbConfig
                         // the humidity; the temperature must be within ±5 and the humidity within
                         // ±10 of the settings. Example: settings 25 and 50 with a reply of 27.5C
                         // and 58% give differences 2.5 and 8, a pass; 31C gives 6 > 5, a fail.
-                        if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmds[3].Replace("%", "")) - setting_rh) <= 10)
+                        if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmds[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -809,7 +809,7 @@ namespace UsbConfig
                         // Field 2 must be at least the operator's minimum. Example: with minimum
                         // 40, a reply of 45 passes and 38 fails; a missing or non-numeric field
                         // throws and fails in the catch below.
-                        if (Convert.ToDouble(cmds[2]) >= setting_rssi)
+                        if (cmds[2].ToDouble() >= setting_rssi)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {

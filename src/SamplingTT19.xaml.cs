@@ -745,8 +745,8 @@ namespace UsbConfig
                             // humidity with a "%" suffix. For "25.3C" and "61%" this gives 25.3
                             // and 61. A missing field or bad number ends up in the catch and fails
                             // the step.
-                            temp = System.Convert.ToDouble(cmdPackage[2].Replace("C", ""));
-                            tempE = System.Convert.ToDouble(cmdPackage[3].Replace("%", ""));
+                            temp = cmdPackage[2].Replace("C", "").ToDouble();
+                            tempE = cmdPackage[3].Replace("%", "").ToDouble();
                             // Temperature passes within ±2 °C of the setting and humidity within
                             // ±10 points. With settings 25 and 55, the readings 25.3 and 61 pass
                             // because 0.3 ≤ 2 and 6 ≤ 10, while 27.5 would fail.
@@ -816,7 +816,7 @@ namespace UsbConfig
                     {
                         try
                         {
-                            temp = System.Convert.ToDouble(cmdPackage[2].Replace("C", ""));
+                            temp = cmdPackage[2].Replace("C", "").ToDouble();
                             // Only temperature is compared, within ±2 °C of the outer setting. For
                             // example, setting 20 and reading 21.5 passes, while 22.1 fails.
                             if (Math.Abs(temp - setting_t1) <= 2)
@@ -911,7 +911,7 @@ namespace UsbConfig
                     {
                         // The same "C" stripping as the temperature steps is applied to the light
                         // reading before it is parsed.
-                        light = System.Convert.ToDouble(cmdPackage[2].Replace("C", ""));
+                        light = cmdPackage[2].Replace("C", "").ToDouble();
                         // Two rules must both hold: at least 50 lux in absolute terms, and within
                         // 100 lux of the setting. With a setting of 300, a reading of 250 passes,
                         // 180 fails the ±100 band, and with a setting of 20 a reading of 40 still
@@ -1084,7 +1084,7 @@ namespace UsbConfig
                     try
                     {
                         // Field 2 is the fix time in seconds, with no suffix to strip.
-                        GpsTime = System.Convert.ToDouble(cmdPackage[2]);
+                        GpsTime = cmdPackage[2].ToDouble();
                         // The GPS step passes when the fix time is at most the setting. With a
                         // setting of 60, a fix after 32 s passes, after 60 s still passes, and
                         // after 61 s fails.
@@ -1153,7 +1153,7 @@ namespace UsbConfig
                     {
                         // Field 2 is the 4G signal value. A higher number is better here, and the
                         // step passes at or above the setting.
-                        rssi = System.Convert.ToDouble(cmdPackage[2]);
+                        rssi = cmdPackage[2].ToDouble();
                         // For example, with setting 40, readings of 40 and 52 pass and 39 fails. A
                         // bad or missing field goes to the catch and fails the step.
                         if (rssi >= setting_rssi)

@@ -550,7 +550,7 @@ public partial class SamplingTT20 : Window
 						// The value is in field 2 with a trailing "C" removed. For example "23.5C"
 						// gives 23.5, parsed with the current culture. A missing field or
 						// non-numeric text throws and is counted as a failure.
-						innerTemp = Convert.ToDouble(cmdPackage[2].Replace("C", ""));
+						innerTemp = cmdPackage[2].Replace("C", "").ToDouble();
 						// Passes within ±2.0 of the operator setting. Setting 20: 18.0 to 22.0
 						// pass, 22.1 fails.
 						if (Math.Abs(innerTemp - setting_t) <= 2.0)
@@ -620,7 +620,7 @@ public partial class SamplingTT20 : Window
 				{
 					try
 					{
-						outerTemp = Convert.ToDouble(cmdPackage[2].Replace("C", ""));
+						outerTemp = cmdPackage[2].Replace("C", "").ToDouble();
 						if (Math.Abs(outerTemp - setting_t1) <= 2.0)
 						{
 							base.Dispatcher.BeginInvoke((Action)delegate
@@ -709,7 +709,7 @@ public partial class SamplingTT20 : Window
 			{
 				try
 				{
-					lux = Convert.ToDouble(cmdPackage[2].Replace("C", ""));
+					lux = cmdPackage[2].Replace("C", "").ToDouble();
 					// Both the 50 lux floor and the ±100 window must hold. Setting 300: 200 to 400
 					// pass. Setting 0: only 50 to 100 pass.
 					if (lux >= 50.0 && Math.Abs(lux - setting_light) <= 100.0)
@@ -872,7 +872,7 @@ public partial class SamplingTT20 : Window
 			{
 				try
 				{
-					gpsTime = Convert.ToDouble(cmdPackage[2]);
+					gpsTime = cmdPackage[2].ToDouble();
 					// Field 2 is the fix time in seconds, and it passes at or below the limit.
 					// Setting 60: 60 passes, 60.5 fails.
 					if (gpsTime <= setting_gpstime)
@@ -935,7 +935,7 @@ public partial class SamplingTT20 : Window
 			{
 				try
 				{
-					rssi = Convert.ToDouble(cmdPackage[2]);
+					rssi = cmdPackage[2].ToDouble();
 					// Passes when the reported value is at or above the setting. Setting 40: 40
 					// passes, 39 fails.
 					if (rssi >= setting_rssi)

@@ -555,8 +555,8 @@ namespace UsbConfig
                         // since 2.1 ≤ 5 and 8 ≤ 10, but "31C" fails.
                         if (cmdPackage.Length > 3)
                         {
-                            if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5 &&
-                                Math.Abs(Convert.ToDouble(cmdPackage[3].Replace("%", "")) - setting_rh) <= 10)
+                            if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5 &&
+                                Math.Abs(cmdPackage[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -576,7 +576,7 @@ namespace UsbConfig
                         }
                         else
                         {
-                            if (Math.Abs(Convert.ToDouble(cmdPackage[2].Replace("C", "")) - setting_t) <= 5)
+                            if (Math.Abs(cmdPackage[2].Replace("C", "").ToDouble() - setting_t) <= 5)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -752,7 +752,7 @@ namespace UsbConfig
                 {
                     try
                     {
-                        if (Convert.ToDouble(cmdPackage[2]) >= setting_rssi)
+                        if (cmdPackage[2].ToDouble() >= setting_rssi)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {

@@ -623,7 +623,7 @@ namespace UsbConfig
                         // otherwise only temperature is compared.
                         if (recvPacket.Length > 3)
                         {
-                            if ((Math.Abs(Convert.ToDouble(recvPacket[2].Replace("C", "")) - setting_t) <= 5) && (Math.Abs(Convert.ToDouble(recvPacket[3].Replace("%", "")) - setting_rh) <= 10))
+                            if ((Math.Abs(recvPacket[2].Replace("C", "").ToDouble() - setting_t) <= 5) && (Math.Abs(recvPacket[3].Replace("%", "").ToDouble() - setting_rh) <= 10))
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -645,7 +645,7 @@ namespace UsbConfig
                         {
                             // With exactly two fields, index 2 does not exist. The exception this
                             // throws is caught below, and the step fails.
-                            if (Math.Abs(Convert.ToDouble(recvPacket[2].Replace("C", "")) - setting_t) <= 5)
+                            if (Math.Abs(recvPacket[2].Replace("C", "").ToDouble() - setting_t) <= 5)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -860,7 +860,7 @@ namespace UsbConfig
                 {
                     try
                     {
-                        if (Convert.ToDouble(recvPacket[2]) >= setting_rssi)
+                        if (recvPacket[2].ToDouble() >= setting_rssi)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {

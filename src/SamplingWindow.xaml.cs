@@ -1016,8 +1016,8 @@ namespace UsbConfig
               // Fields 2 and 3 hold temperature and humidity; "C" and "%" are stripped before
               // parsing. Example: settings 25 and 50 with fields "26.5C" and "55%" give 1.5 ≤ 2
               // and 5 ≤ 10, a pass; "27.5C" fails at 2.5.
-              t = Convert.ToDouble(cmds[2].Replace("C", ""));
-              rh = Convert.ToDouble(cmds[3].Replace("%", ""));
+              t = cmds[2].Replace("C", "").ToDouble();
+              rh = cmds[3].Replace("%", "").ToDouble();
               if (Math.Abs(t - setting_t) <= 2 && Math.Abs(rh - setting_rh) <= 10)
               {
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -1089,7 +1089,7 @@ namespace UsbConfig
           {
             try
             {
-              t1 = Convert.ToDouble(cmds[2].Replace("C", ""));
+              t1 = cmds[2].Replace("C", "").ToDouble();
 
               // Tolerance ±2 against the external setting; with 20 set, 21.8 passes and 22.5
               // fails. Only field 2 is read.
@@ -1187,7 +1187,7 @@ namespace UsbConfig
           {
             // Field 2 is parsed as the light value after removing any "C". It passes within ±50 of
             // the setting: with 300 set, 340 passes and 360 fails.
-            l = Convert.ToDouble(cmds[2].Replace("C", ""));
+            l = cmds[2].Replace("C", "").ToDouble();
 
             if (Math.Abs(l - setting_light) <= 50)
             {
@@ -1363,7 +1363,7 @@ namespace UsbConfig
           {
             // Field 2 is the GPS search time and the setting is an upper limit with no lower
             // bound: with 60 set, 45 passes and 75 fails.
-            gpsTime = Convert.ToDouble(cmds[2]);
+            gpsTime = cmds[2].ToDouble();
             if (gpsTime <= setting_gpstime)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
@@ -1427,7 +1427,7 @@ namespace UsbConfig
         {
           try
           {
-            rssi = Convert.ToDouble(cmds[2]);
+            rssi = cmds[2].ToDouble();
 
             // RSSI is a lower limit: with 40 set, 38 fails and 45 passes. Field 2 must parse as a
             // number or the catch fails the step.
@@ -1833,7 +1833,7 @@ namespace UsbConfig
             // Tolerances are ±5 for temperature and ±10 for humidity, looser than TestTT19's ±2.
             // Example: settings 20 and 50 with fields "24.9C" and "58%" pass; "25.1C" fails. Parse
             // failures and missing fields go to the catch.
-            if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmds[3].Replace("%", "")) - setting_rh) <= 10)
+            if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmds[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
@@ -1968,7 +1968,7 @@ namespace UsbConfig
           {
             // Field 2 is the signal value, compared as a lower limit against txtRssi: with 40 set,
             // 39 fails and 40 passes.
-            if (Convert.ToDouble(cmds[2]) >= setting_rssi)
+            if (cmds[2].ToDouble() >= setting_rssi)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
@@ -2338,7 +2338,7 @@ namespace UsbConfig
           {
             // Only field 2 is used: temperature within ±5 of the setting, so 20 set and 23.4 read
             // passes. A humidity field, if present, is ignored.
-            if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5)
+            if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
@@ -2472,7 +2472,7 @@ namespace UsbConfig
           try
           {
             // Signal lower limit against txtRssi, as in TestTT18.
-            if (Convert.ToDouble(cmds[2]) >= setting_rssi)
+            if (cmds[2].ToDouble() >= setting_rssi)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
@@ -2862,7 +2862,7 @@ namespace UsbConfig
             // has three fields, so with 20 set it passes on temperature alone.
             if (cmds.Length > 3)
             {
-              if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmds[3].Replace("%", "")) - setting_rh) <= 10)
+              if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmds[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
               {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -2882,7 +2882,7 @@ namespace UsbConfig
             {
               // Temperature-only branch; a reply of just two fields makes cmds[2] throw and the
               // catch fails the step.
-              if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5)
+              if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5)
               {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -3044,7 +3044,7 @@ namespace UsbConfig
           try
           {
             // Field 2 is the WiFi signal value, a lower limit: with 40 set, 42 passes.
-            if (Convert.ToDouble(cmds[2]) >= setting_rssi)
+            if (cmds[2].ToDouble() >= setting_rssi)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
@@ -3376,7 +3376,7 @@ namespace UsbConfig
             // fields, otherwise temperature only, with ±5 and ±10 tolerances.
             if (cmds.Length > 3)
             {
-              if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5 && Math.Abs(Convert.ToDouble(cmds[3].Replace("%", "")) - setting_rh) <= 10)
+              if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5 && Math.Abs(cmds[3].Replace("%", "").ToDouble() - setting_rh) <= 10)
               {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -3394,7 +3394,7 @@ namespace UsbConfig
             }
             else
             {
-              if (Math.Abs(Convert.ToDouble(cmds[2].Replace("C", "")) - setting_t) <= 5)
+              if (Math.Abs(cmds[2].Replace("C", "").ToDouble() - setting_t) <= 5)
               {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -3571,7 +3571,7 @@ namespace UsbConfig
           try
           {
             // WiFi signal as a lower limit against txtRssi.
-            if (Convert.ToDouble(cmds[2]) >= setting_rssi)
+            if (cmds[2].ToDouble() >= setting_rssi)
             {
               this.Dispatcher.BeginInvoke(new Action(() =>
               {
