@@ -446,7 +446,7 @@ namespace UsbConfig
             }
             btnSendCMD.IsEnabled = false;
 
-            Task pdf = new Task(() =>
+            Task send = new Task(() =>
             {
                 this.SetCultureLanguage();
                 // The text is sent as typed; characters outside ASCII become '?'.
@@ -482,7 +482,7 @@ namespace UsbConfig
                     btnSendCMD.IsEnabled = true;
                 }));
             });
-            pdf.Start();
+            send.Start();
         }
 
         /// <summary>
@@ -510,7 +510,7 @@ namespace UsbConfig
             // selector 0xEC.
             string cmd = "03000" + cmdId;
             btnReadCMD.IsEnabled = false;
-            Task pdf = new Task(() =>
+            Task read = new Task(() =>
             {
                 this.SetCultureLanguage();
 
@@ -562,7 +562,7 @@ namespace UsbConfig
                     btnReadCMD.IsEnabled = true;
                 }));
             });
-            pdf.Start();
+            read.Start();
         }
 
         /// <summary>
