@@ -75,6 +75,7 @@ namespace UsbConfig
         /// 运行标志
         /// </summary>
         public bool IsRunning;
+        private readonly object runLock = new object();
 
         /// <summary>
         /// Both arrival and removal events go to the same handler, which tells them apart by the
@@ -118,9 +119,13 @@ namespace UsbConfig
                 }));
 
                 //进行检测
-                if (IsRunning == false)
+                lock (runLock)
                 {
-                    IsStart = true;
+                    if (IsRunning == false)
+                    {
+                        IsStart = true;
+                        IsRunning = true;
+                    }
                 }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")//拔出
@@ -892,15 +897,18 @@ namespace UsbConfig
         {
             // Clearing the flag here ends any Read polling at its next pass, and the running task
             // then stops at the next failed device step.
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                btnCheck.Content = "开始检测";
-                return;
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    btnCheck.Content = "开始检测";
+                    return;
+                }
+                // Same start sequence as the USB handler: the flag is set and the button disabled
+                // before Test, and StopTest undoes both at the end of the run.
+                IsRunning = true;
             }
-            // Same start sequence as the USB handler: the flag is set and the button disabled
-            // before Test, and StopTest undoes both at the end of the run.
-            IsRunning = true;
             btnCheck.Content = "正在检测...";
             btnCheck.IsEnabled = false;
             Test();

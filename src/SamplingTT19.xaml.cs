@@ -64,6 +64,7 @@ namespace UsbConfig
         /// 当前是否正在执行测试
         /// </summary>
         public bool IsRunning = false;
+        private readonly object runLock = new object();
 
         /// <summary>
         /// 检测项目状态
@@ -130,9 +131,13 @@ namespace UsbConfig
                         Title = "检测到新USB设备插入";
                     }));
 
-                    if (IsRunning == false)
+                    lock (runLock)
                     {
-                        BeginTest = true;
+                        if (IsRunning == false)
+                        {
+                            BeginTest = true;
+                            IsRunning = true;
+                        }
                     }
                 }
                 else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
@@ -1299,17 +1304,20 @@ namespace UsbConfig
         /// </summary>
         private void btnCheck_Click(object sender, RoutedEventArgs e)
         {
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                btnCheck.Content = "开始检测";
-            }
-            else
-            {
-                IsRunning = true;
-                btnCheck.Content = "正在检测...";
-                btnCheck.IsEnabled = false;
-                Test();
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    btnCheck.Content = "开始检测";
+                }
+                else
+                {
+                    IsRunning = true;
+                    btnCheck.Content = "正在检测...";
+                    btnCheck.IsEnabled = false;
+                    Test();
+                }
             }
         }
 

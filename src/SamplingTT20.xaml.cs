@@ -21,6 +21,7 @@ public partial class SamplingTT20 : Window
 	public const string product = "DataLogger";
 
 	public bool IsRunning = false;
+	private readonly object runLock = new object();
 
 	public string[] IsPasses { get; set; }
 
@@ -54,9 +55,13 @@ public partial class SamplingTT20 : Window
 			{
 				Title = "检测到新USB设备插入";
 			});
-			if (!IsRunning)
+			lock (runLock)
 			{
-				startTest = true;
+				if (!IsRunning)
+				{
+					startTest = true;
+					IsRunning = true;
+				}
 			}
 		}
 		else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
@@ -1065,14 +1070,17 @@ public partial class SamplingTT20 : Window
 
 	private void btnCheck_Click(object sender, RoutedEventArgs e)
 	{
-		if (IsRunning)
+		lock (runLock)
 		{
-			IsRunning = false;
-			btnCheck.Content = "开始检测";
-			return;
+			if (IsRunning)
+			{
+				IsRunning = false;
+				btnCheck.Content = "开始检测";
+				return;
+			}
+			// Set before Test so a USB insertion during the run does not start a second one.
+			IsRunning = true;
 		}
-		// Set before Test so a USB insertion during the run does not start a second one.
-		IsRunning = true;
 		btnCheck.Content = "正在检测...";
 		btnCheck.IsEnabled = false;
 		Test();

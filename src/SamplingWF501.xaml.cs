@@ -67,6 +67,7 @@ namespace UsbConfig
         /// as soon as it turns false.
         /// </summary>
         public bool IsRunning = false;
+        private readonly object runLock = new object();
         private USBWatcher usbWatcher = new USBWatcher();
         /// <summary>
         /// Time of the last insertion that was acted on. It starts five seconds in the past so that
@@ -105,9 +106,13 @@ namespace UsbConfig
                 }));
                 // An insertion during a run only updates the title; a new run starts only when
                 // none is in progress.
-                if (!IsRunning)
+                lock (runLock)
                 {
-                    isDetection = true;
+                    if (!IsRunning)
+                    {
+                        isDetection = true;
+                        IsRunning = true;
+                    }
                 }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
@@ -855,14 +860,17 @@ namespace UsbConfig
         /// </summary>
         private void btnCheck_Click(object sender, RoutedEventArgs e)
         {
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                btnCheck.Content = "开始检测";
-                return;
-            }
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    btnCheck.Content = "开始检测";
+                    return;
+                }
 
-            IsRunning = true;
+                IsRunning = true;
+            }
             btnCheck.Content = "正在检测...";
             btnCheck.IsEnabled = false;
             Test();

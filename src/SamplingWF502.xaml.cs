@@ -49,6 +49,7 @@ namespace UsbConfig
         /// polling early.
         /// </summary>
         public bool IsRunning;
+        private readonly object runLock = new object();
         /// <summary>
         /// Starts five seconds in the past so the first insertion after launch is not dropped by
         /// the five-second debounce in USBEventHandler.
@@ -101,9 +102,13 @@ namespace UsbConfig
                 }));
                 // An insertion during a run only changes the title; it does not restart or queue a
                 // test.
-                if (!IsRunning)
+                lock (runLock)
                 {
-                    start = true;
+                    if (!IsRunning)
+                    {
+                        start = true;
+                        IsRunning = true;
+                    }
                 }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")//USB拔出
@@ -1000,16 +1005,19 @@ namespace UsbConfig
         /// </summary>
         private void btnCheck_Click(object sender, RoutedEventArgs e)
         {
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                btnCheck.Content = "开始检测";
-                return;
-            }
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    btnCheck.Content = "开始检测";
+                    return;
+                }
 
-            // The flag and the disabled button are set before Test, and Test clears them through
-            // StopTest on every exit path.
-            IsRunning = true;
+                // The flag and the disabled button are set before Test, and Test clears them through
+                // StopTest on every exit path.
+                IsRunning = true;
+            }
             btnCheck.Content = "正在检测...";
             btnCheck.IsEnabled = false;
             Test();

@@ -72,6 +72,7 @@ namespace UsbConfig
         /// as long as it stays true.
         /// </summary>
         public bool IsRunning = false;
+        private readonly object runLock = new object();
         /// <summary>
         /// Created with the window and removed in Window_Closing, so insertion events stop once the
         /// window closes.
@@ -115,8 +116,14 @@ namespace UsbConfig
                 this.Dispatcher.BeginInvoke(new Action(() => { this.Title = "检测到新USB设备插入"; }));
                 // If a run is already going, the insertion still updates the title but no second
                 // run starts.
-                if (!IsRunning)
-                    isStart = true;
+                lock (runLock)
+                {
+                    if (!IsRunning)
+                    {
+                        isStart = true;
+                        IsRunning = true;
+                    }
+                }
             }
             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
             {
@@ -908,19 +915,22 @@ namespace UsbConfig
         {
             // Clearing the flag here makes a Read loop that is still polling stop at its next
             // check of IsRunning.
-            if (IsRunning)
+            lock (runLock)
             {
-                IsRunning = false;
-                this.btnCheck.Content = "开始检测";
-            }
-            else
-            {
-                // The same start sequence as an accepted USB insertion. It already runs on the UI
-                // thread, so Test is called directly.
-                IsRunning = true;
-                this.btnCheck.Content = "正在检测...";
-                btnCheck.IsEnabled = false;
-                Test();
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    this.btnCheck.Content = "开始检测";
+                }
+                else
+                {
+                    // The same start sequence as an accepted USB insertion. It already runs on the UI
+                    // thread, so Test is called directly.
+                    IsRunning = true;
+                    this.btnCheck.Content = "正在检测...";
+                    btnCheck.IsEnabled = false;
+                    Test();
+                }
             }
         }
         #endregion

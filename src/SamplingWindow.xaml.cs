@@ -63,6 +63,7 @@ namespace UsbConfig
     /// 是否检测正在进行
     /// </summary>
     public bool IsRunning;
+    private readonly object runLock = new object();
 
     /// <summary>
     /// 上次进入时间
@@ -122,11 +123,15 @@ namespace UsbConfig
           labTip.Content = "监控USB事件：设备插入";
         }));
         //自动检测
-        if (!IsRunning)
-        { 
-          // An insertion during a run only updates the tip label; the run in progress continues
-          // untouched.
-          b = true; 
+        lock (runLock)
+        {
+          if (!IsRunning)
+          { 
+            // An insertion during a run only updates the tip label; the run in progress continues
+            // untouched.
+            b = true; 
+            IsRunning = true;
+          }
         }
       }
       else if ("__InstanceDeletionEvent" == e.NewEvent.ClassPath.ClassName)
@@ -3715,19 +3720,22 @@ namespace UsbConfig
       // While a run is active, clearing IsRunning makes the next Read or ReadIMEI check return
       // failure, so the current automatic step fails and the sequence stops through StopTest; an
       // open operator prompt still waits for its answer.
-      if (IsRunning)
+      lock (runLock)
       {
-        IsRunning = false;
-        btnCheck.Content = "开始检测";
-      }
-      else
-      {
-        // IsRunning is set before Test so a USB insertion during startup does not launch a second
-        // run; StopTest clears it and re-enables the button.
-        IsRunning = true;
-        btnCheck.Content = "正在检测..."; 
-        btnCheck.IsEnabled = false;
-        Test();
+        if (IsRunning)
+        {
+          IsRunning = false;
+          btnCheck.Content = "开始检测";
+        }
+        else
+        {
+          // IsRunning is set before Test so a USB insertion during startup does not launch a second
+          // run; StopTest clears it and re-enables the button.
+          IsRunning = true;
+          btnCheck.Content = "正在检测..."; 
+          btnCheck.IsEnabled = false;
+          Test();
+        }
       }
     }
 
