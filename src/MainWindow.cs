@@ -76,6 +76,18 @@ namespace UsbConfig
             return flag;
         }
         /// <summary>
+        /// Closes every valid handle that a scan returned, the one used for the transfer and the others.
+        /// </summary>
+        private static void CloseHandles(SafeFileHandle[] handles)
+        {
+            foreach (var item in handles)
+            {
+                if (item != null && !item.IsInvalid)
+                    USBLibrary.USBManager.GetInstance().Close(item);
+            }
+        }
+
+        /// <summary>
         /// 读取设备数据方法1
         /// </summary>
         public bool TM_ReadDeviceData_1(byte cmd, int addr, ref byte[] bytes)
@@ -111,11 +123,7 @@ namespace UsbConfig
 					}
 					finally
 					{
-						foreach (var item in hUsbs)
-						{
-							if (item != null && !item.IsInvalid)
-								USBLibrary.USBManager.GetInstance().Close(item);
-						}
+						CloseHandles(hUsbs);
 					}
                 }
             }
@@ -209,11 +217,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in hUsbs)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBLibrary.USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(hUsbs);
                     }
                 }
             }
@@ -297,11 +301,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in hUsbs)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBLibrary.USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(hUsbs);
                     }
                 }
             }
@@ -391,11 +391,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in hUsbs)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBLibrary.USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(hUsbs);
                     }
                 }
             }

@@ -1506,6 +1506,18 @@ namespace UsbConfig
 
         #region USB通讯接口
 
+        /// <summary>
+        /// Closes every valid handle that a scan returned, the one used for the transfer and the others.
+        /// </summary>
+        private static void CloseHandles(SafeFileHandle[] handles)
+        {
+            foreach (var item in handles)
+            {
+                if (item != null && !item.IsInvalid)
+                    USBManager.GetInstance().Close(item);
+            }
+        }
+
         public bool TM_ReadDeviceData(byte cmd, int addr, ref byte[] bytes)
         {
             try
@@ -1537,11 +1549,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in usbHandles)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(usbHandles);
                     }
                 }
             }
@@ -1581,11 +1589,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in usbHandles)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(usbHandles);
                     }
                 }
             }
@@ -1620,11 +1624,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in usbHandles)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(usbHandles);
                     }
                 }
             }
@@ -1664,11 +1664,7 @@ namespace UsbConfig
                     }
                     finally
                     {
-                        foreach (var item in usbHandles)
-                        {
-                            if (item != null && !item.IsInvalid)
-                                USBManager.GetInstance().Close(item);
-                        }
+                        CloseHandles(usbHandles);
                     }
                 }
             }
@@ -2620,10 +2616,10 @@ namespace UsbConfig
                     }
 
                     //Server 0:IP 1:域名
-                    int isDomain = Regex.IsMatch(config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1;
+                    int isDomain = Regex.IsMatch(config.Hardware.ToUpper().Contains("HTTP") ? config.HttpUrl : config.IP, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1;
                     if (config.Hardware.ToUpper().Contains("HTTP"))
                     {
-                        string server = string.Format("*{0},015,{1},{2},{3}#", Password, Regex.IsMatch(config.HttpUrl, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$") ? 0 : 1, config.HttpUrl, config.Port);
+                        string server = string.Format("*{0},015,{1},{2},{3}#", Password, isDomain, config.HttpUrl, config.Port);
                         bytes = Encoding.ASCII.GetBytes(server);
                         if (!TM_WriteDeviceData((byte)0xCE, addr, bytes))
                         {
