@@ -35,8 +35,8 @@ namespace UsbConfig
         /// </summary>
         public DeviceConfig GetConfig()
         {
-            // The outer try turns any exception not caught further in into a null return with no
-            // message box, for example Convert.ToInt32 on empty or non-numeric text.
+            // The outer try shows any exception not caught further in and returns null, for
+            // example Convert.ToInt32 on empty or non-numeric text.
             try
             {
                 // The trimmed ID must be exactly 15 ASCII letters or digits. An ID of 14 or 16
@@ -844,8 +844,9 @@ namespace UsbConfig
                 // was set.
                 return config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
 
             // This line is reached only after an exception was caught in the outer try, since

@@ -1477,7 +1477,7 @@ namespace UsbConfig
             }
             catch (Exception e)
             {
-
+                MessageBox.Show(e.Message);
             }
 
             return null;

@@ -854,7 +854,7 @@ namespace UsbConfig
 
                 return config;
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
             // Reached only through the outer catch; every validation failure has already returned
             // null with its own message.
             return null;

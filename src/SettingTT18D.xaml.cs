@@ -466,8 +466,8 @@ namespace UsbConfig
 
                 return config;
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            { MessageBox.Show(ex.Message); }
 
             return null;
         }

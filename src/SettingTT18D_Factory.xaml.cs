@@ -337,8 +337,8 @@ namespace UsbConfig
 
         /// <summary>
         /// Validates the form and builds the config to write. Returns null after showing a message
-        /// when a check fails. Returns null with no message when a later conversion throws, for
-        /// example an empty port, a fractional low voltage, or a fractional flight time.
+        /// when a check fails, or showing the error when a later conversion throws, for example
+        /// an empty port, a fractional low voltage, or a fractional flight time.
         /// </summary>
         public DeviceConfig GetConfig()
         {
@@ -471,8 +471,8 @@ namespace UsbConfig
                     return null;
                 }
 
-                // Any conversion that throws inside this initializer jumps to the catch below and
-                // yields null with no message.
+                // Any conversion that throws inside this initializer jumps to the catch below,
+                // which shows the error and yields null.
                 DeviceConfig config = new DeviceConfig(this._Device)
                 {
                     // ID
@@ -538,8 +538,9 @@ namespace UsbConfig
                 };
                 return config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             return null;
         }

@@ -642,7 +642,7 @@ namespace UsbConfig
             }
             catch (Exception ex)
             {
-                
+                MessageBox.Show(ex.Message);
             }
 
             return null;

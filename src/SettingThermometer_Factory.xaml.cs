@@ -139,7 +139,7 @@ namespace UsbConfig
 
         /// <summary>
         /// The ID must be exactly eight ASCII digits. The last read config is reused with only its
-        /// ID replaced. Returns null after a message on a bad ID, or silently on an exception.
+        /// ID replaced. Returns null after a message on a bad ID or an exception.
         /// </summary>
         public DeviceConfig GetConfig()
         {
@@ -159,8 +159,9 @@ namespace UsbConfig
                 config.ID = this.txtID.Text.Trim();
                 return config;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             return null;
         }
