@@ -849,13 +849,14 @@ namespace UsbConfig
         {
             try
             {
-                // Missing setting defaults to en-US. Both cultures of the calling thread are set,
+                // Missing setting defaults to en-US. The UI culture of the calling thread is set,
                 // which is why every background task calls this before reading
-                // Properties.Resources strings. An invalid name is logged and the culture is left
-                // unchanged.
+                // Properties.Resources strings; numbers in the device commands are formatted with
+                // the invariant culture, whatever the language. An invalid name is logged and the
+                // culture is left unchanged.
                 string language = ConfigurationManager.AppSettings["Language"] ?? "en-US";
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
-                Thread.CurrentThread.CurrentCulture = new CultureInfo(language);
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             }
             catch (Exception ex)
             {

@@ -3569,11 +3569,12 @@ namespace UsbConfig
         {
             try
             {
-                // Each worker thread sets its own culture from AppSettings, falling back to en-US,
-                // so numbers are formatted the same way in the device commands.
+                // Each worker thread sets its UI culture from AppSettings, falling back to en-US,
+                // and formats numbers with the invariant culture, so they are written the same
+                // way in the device commands whatever the language.
                 string language = ConfigurationManager.AppSettings["Language"] ?? "en-US";
                 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
-                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(language);
+                System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             }
             catch (Exception e)
             {

@@ -2337,7 +2337,7 @@ namespace UsbConfig
                     }
 
                     //*CMD,003,85,15,85,15,5#
-                    bytes = System.Text.Encoding.ASCII.GetBytes(string.Format("*{0},003,{1},{2},{3},{4},{5}#", Password, config.TemperatureAlarmList0[0].H, config.TemperatureAlarmList0[0].L, config.HumidityAlarmList0[0].H, config.HumidityAlarmList0[0].L, config.AlarmInterval));
+                    bytes = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "*{0},003,{1},{2},{3},{4},{5}#", Password, config.TemperatureAlarmList0[0].H, config.TemperatureAlarmList0[0].L, config.HumidityAlarmList0[0].H, config.HumidityAlarmList0[0].L, config.AlarmInterval));
                     if (!TM_WriteDeviceData(0xCE, (1024 * 4 * 1024 * 64) + 4096 * 0, bytes))
                     {
                         IsSaving = false;

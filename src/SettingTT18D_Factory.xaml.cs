@@ -1286,7 +1286,7 @@ namespace UsbConfig
                     }
 
                     // Temperature High alarm, Temperature Low alarm, Humidity High alarm, Humidity Low alarm
-                    bytes = Encoding.Default.GetBytes(string.Format("*{0},003,{1},{2},{3},{4},{5}#", this.Password, config.TemperatureAlarmList0[0].H, config.TemperatureAlarmList0[0].L, config.HumidityAlarmList0[0].H, config.HumidityAlarmList0[0].L, config.AlarmInterval));
+                    bytes = Encoding.Default.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "*{0},003,{1},{2},{3},{4},{5}#", this.Password, config.TemperatureAlarmList0[0].H, config.TemperatureAlarmList0[0].L, config.HumidityAlarmList0[0].H, config.HumidityAlarmList0[0].L, config.AlarmInterval));
                     if (TM_WriteDeviceData(0xCE, 0x30000000, bytes) == false)
                     {
 

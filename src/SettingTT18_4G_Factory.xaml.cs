@@ -1381,9 +1381,9 @@ namespace UsbConfig
 
                     // Non-negative values get an explicit '+', because the read path always drops
                     // the first character as the sign. For example, 1.5 is sent as "+1.5" and -0.3
-                    // as "-0.3". The number is formatted with the current culture.
-                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration : "" + config.TemperatureCalibration;
-                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration : "" + config.HumidityCalibration;
+                    // as "-0.3". The number is formatted with the invariant culture.
+                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string s50 =
                     "*" + Password + "," + "050" + "," +
                     (config.IsOpenCalibration ? 1 : 0) + "," + temperature + "," + humidity +
@@ -1666,7 +1666,7 @@ namespace UsbConfig
 
                     string s3 =
                     "*" + Password + "," + "003" + "," +
-                    config.TemperatureAlarmList0[0].H + "," + config.TemperatureAlarmList0[0].L + "," + config.HumidityAlarmList0[0].H + "," + config.HumidityAlarmList0[0].L + "," + config.AlarmInterval +
+                    config.TemperatureAlarmList0[0].H.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + config.TemperatureAlarmList0[0].L.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + config.HumidityAlarmList0[0].H.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + config.HumidityAlarmList0[0].L.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + config.AlarmInterval +
                     "#";
                     bytes = Encoding.ASCII.GetBytes(s3);
                     rz = TM_WriteDeviceData(0xCE, 0x10000000, bytes);
@@ -1752,8 +1752,8 @@ namespace UsbConfig
                         config.IsOpenCalibration = true;
                     }
 
-                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration : "" + config.TemperatureCalibration;
-                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration : "" + config.HumidityCalibration;
+                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string s50 =
                     "*" + Password + "," + "050" + "," +
                     (config.IsOpenCalibration ? 1 : 0) + "," + temperature + "," + humidity +
@@ -2137,8 +2137,8 @@ namespace UsbConfig
                         config.IsOpenCalibration = true;
                     }
 
-                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration : "" + config.TemperatureCalibration;
-                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration : "" + config.HumidityCalibration;
+                    string temperature = config.TemperatureCalibration >= 0 ? "+" + config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.TemperatureCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    string humidity = config.HumidityCalibration >= 0 ? "+" + config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture) : config.HumidityCalibration.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     string s50 =
                     "*" + Password + "," + "050" + "," +
                     (config.IsOpenCalibration ? 1 : 0) + "," + temperature + "," + humidity +
