@@ -553,11 +553,11 @@ namespace UsbConfig
                         DateTime inflight = Convert.ToDateTime(cbbInflight_y.Text.Trim() + @"/" + cbbInflight_mm.Text.Trim() + @"/" + cbbInflight_d.Text.Trim() + @" " + cbbInflight_h.Text.Trim() + @":" + cbbInflight_m.Text.Trim() + @":00");
                         DateTime outflight = Convert.ToDateTime(cbbOutflight_y.Text.Trim() + @"/" + cbbOutflight_mm.Text.Trim() + @"/" + cbbOutflight_d.Text.Trim() + @" " + cbbOutflight_h.Text.Trim() + @":" + cbbOutflight_m.Text.Trim() + @":00");
 
-                        // These are minutes from now, not from each other. Both must be between 0
-                        // and 65535 minutes, which is about 45 days, and takeoff must not be after
-                        // landing.
+                        // Takeoff is minutes from now and landing minutes from takeoff, as
+                        // ShowConfig reads them back. Both must be between 0 and 65535 minutes,
+                        // which is about 45 days, and takeoff must not be after landing.
                         inflightTM = Convert.ToDouble((inflight - DateTime.Now).TotalMinutes);
-                        outflightTM = Convert.ToDouble((outflight - DateTime.Now).TotalMinutes);
+                        outflightTM = Convert.ToDouble((outflight - inflight).TotalMinutes);
 
                         if (inflightTM < 0 || outflightTM < 0)
                         {
@@ -2374,7 +2374,7 @@ namespace UsbConfig
                             if (ccbAutoAdd.IsChecked == true)
                             {
                                 string id = txtID.Text.Trim();
-                                txtID.Text = id.Substring(0, 2) + Convert.ToString(Convert.ToInt64(id.Substring(2)) + 1).PadLeft(10, '0');
+                                txtID.Text = id.Substring(0, 2) + Convert.ToString(Convert.ToInt64(id.Substring(2)) + 1).PadLeft(13, '0');
                             }
                         }
 
