@@ -692,8 +692,9 @@ namespace UsbConfig
         private void cbbWorkingMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The flight checkbox is disabled only when the selected value's text is exactly "Turn
-            // off". The flight number fields are not touched here.
-            if (cbbWorkingMode.SelectedValue.ToString() == "Turn off")
+            // off"; a null value while the item list is replaced leaves it enabled. The flight
+            // number fields are not touched here.
+            if (cbbWorkingMode.SelectedValue?.ToString() == "Turn off")
             {
                 this.ccbFlight.IsEnabled = false;
             }
@@ -706,9 +707,11 @@ namespace UsbConfig
         private void cbbRecordingInterval_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The selected recording interval is read as minutes and used to rebuild the list of
-            // allowed reporting intervals.
+            // allowed reporting intervals. A null value while the item list is replaced reads as
+            // 0 and is skipped, as SetReportingInterval would divide by it.
             var selectRecoringInverval = Convert.ToInt32(cbbRecordingInterval.SelectedValue);
-            this.SetReportingInterval(selectRecoringInverval);
+            if (selectRecoringInverval > 0)
+                this.SetReportingInterval(selectRecoringInverval);
         }
 
         /// <summary>

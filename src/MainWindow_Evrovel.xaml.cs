@@ -2846,9 +2846,9 @@ namespace UsbConfig
         //WorkingMode
         private void cbbWorkingMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // SelectedValue can be null when the selection is cleared or the item list changes,
-            // and calling ToString on it would then throw.
-            if (cbbWorkingMode.SelectedValue.ToString() == "Turn off")
+            // SelectedValue is null while the item list is being replaced, and then counts as
+            // not "Turn off".
+            if (cbbWorkingMode.SelectedValue?.ToString() == "Turn off")
             {
                 ccbFlight.IsEnabled = false;
             }
@@ -2864,11 +2864,11 @@ namespace UsbConfig
         private void cbbRecordingInterval_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectedValue is null while ItemsSource is being replaced. Convert.ToInt32 turns
-            // null into 0, and SetReportingInterval then divides by zero when the reporting row is
-            // visible.
+            // null into 0, which is skipped, as SetReportingInterval would divide by it.
             int index = Convert.ToInt32(cbbRecordingInterval.SelectedValue);
 
-            SetReportingInterval(index);
+            if (index > 0)
+                SetReportingInterval(index);
         }
 
         private void SetReportingInterval(int v)

@@ -3252,7 +3252,7 @@ namespace UsbConfig
         /// </summary>
         private void cbbWorkingMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (cbbWorkingMode.SelectedValue.ToString() == "Turn off")
+            if (cbbWorkingMode.SelectedValue?.ToString() == "Turn off")
             {
                 ccbFlight.IsEnabled = false;
             }
