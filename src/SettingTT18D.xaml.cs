@@ -110,7 +110,9 @@ namespace UsbConfig
                 this.cbbTCPUDP.SelectedIndex = 1;
 
                 this.cbbAPNType.ItemsSource = new string[] { "IP", "IPV6", "IPV4V6", "Non-IP" };
+                this.cbbAPNType.SelectedIndex = 0;
                 this.cbbAuthType.ItemsSource = new string[] { "NONE", "PAP", "CHAP" };
+                this.cbbAuthType.SelectedIndex = 0;
 
                 this.txtAPN.Text = "CMNET";
                 this.txtAPNName.Text = "";

@@ -162,8 +162,10 @@ namespace UsbConfig
                 // The selected index is sent as the APN type code, so these items must stay in
                 // this order.
                 this.cbbAPNType.ItemsSource = new string[] { "IP", "IPV6", "IPV4V6", "Non-IP" };
+                this.cbbAPNType.SelectedIndex = 0;
                 // Index sent as the authentication code: 0 NONE, 1 PAP, 2 CHAP.
                 this.cbbAuthType.ItemsSource = new string[] { "NONE", "PAP", "CHAP" };
+                this.cbbAuthType.SelectedIndex = 0;
                 this.txtAPN.Text = "CMNET";
                 this.txtAPNName.Text = "";
                 this.txtAPNPassword.Text = "";
@@ -181,6 +183,7 @@ namespace UsbConfig
                 // Index sent as the working-mode code; reordering the items changes what is
                 // written.
                 this.cbbWorkingMode.ItemsSource = new string[] { "Turn off", "Turn on", "Flight" };
+                this.cbbWorkingMode.SelectedIndex = 0;
                 this.ccbEnableButtonShutdown.IsChecked = true;
 
                 // Index sent as the network type; index 6 is "CATM1+NB+GSM", the default below.
@@ -970,7 +973,7 @@ namespace UsbConfig
                     }
 
                     // APN Settings
-                    bytes = new byte[50];
+                    bytes = new byte[200];
                     if (TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000011")), ref bytes) == false)
                     {
 
@@ -1024,7 +1027,7 @@ namespace UsbConfig
                     }
 
                     // IP/Port
-                    bytes = new byte[50];
+                    bytes = new byte[200];
                     if (TM_ReadDeviceData(0xEC, BytesUtil.ToInt(BytesUtil.FromHexString("03000015")), ref bytes) == false)
                     {
 
@@ -1900,7 +1903,7 @@ namespace UsbConfig
         /// <summary>
         /// Builds an array of max + 1 slots and fills slots start to max with two-digit text, so
         /// each item's index equals its value. For start 1 and max 60, slot 0 stays empty and "60"
-        /// is at index 60.
+        /// is at index 60. The first filled slot is selected.
         /// </summary>
         private void SetComboBox(ComboBox cbb, int start, int max)
         {
@@ -1910,7 +1913,7 @@ namespace UsbConfig
                 cbbStrings[index] = index.ToString().PadLeft(2, '0');
             }
             cbb.ItemsSource = cbbStrings;
-            cbb.SelectedIndex = 0;
+            cbb.SelectedIndex = start;
         }
 
         public string GetVersion()
